@@ -1,0 +1,19 @@
+using TALRORO.Common;
+using TALRORO.API;
+using System.Windows.Forms;
+using System.Threading;
+using TALRORO.FileStreamCore;
+using TALRORO.DriveMapping.Code.NotifyTrayIcon;
+using TALRORO.DriveMapping.Native.Win32;
+using TALRORO.DriveMapping.Native;
+using System.Web;
+
+namespace TALRORO.DriveMapping.Code.Monitor
+{
+    /// <summary>
+    /// Declares no members, so its instances carry no state.
+    /// </summary>
+    internal class TransferList
+    {
+    }
+}
