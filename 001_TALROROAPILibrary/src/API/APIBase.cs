@@ -688,7 +688,7 @@ namespace TALRORO.APILibrary.API
         /// post, and neither means GET. Any exception becomes status -1 (IO), -2 (timeout) or -3
         /// (other). EndRequest always runs, which may resend the request after a new logon.
         /// </summary>
-        protected FuncResult<bool> BeginSendRequest(string url, string _postData, List<UploadFileInfo> _files, Stream _outputFileStream, Action<ProgressInfo> _funcProgress, string userAgent = "")
+        protected FuncResult<bool> BeginSendRequest(string url, string _postData = "", List<UploadFileInfo> _files = null, Stream _outputFileStream = null, Action<ProgressInfo> _funcProgress = null, string userAgent = "")
         {
             this.files = _files;
             this.outputFileStream = _outputFileStream;

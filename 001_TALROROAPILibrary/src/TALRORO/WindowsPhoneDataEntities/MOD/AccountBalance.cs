@@ -1,7 +1,7 @@
-using TALRORO.DriveMapping.Code;
+using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 
-namespace TALRORO.DriveMapping.MOD
+namespace TALRORO.WindowsPhoneDataEntities.MOD
 {
     /// <summary>
     /// Account quotas and usage in bytes, plus a cash balance, each paired with a display string. A

@@ -5,7 +5,7 @@ using System.Text;
 using System.Reflection;
 using System.Windows;
 
-namespace TALRORO.DriveMapping.Binding
+namespace TALRORO.WindowsPhoneDataEntities.MOD
 {
     public class ClassBase: IDisposable
     {

@@ -1,8 +1,9 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
-namespace TALRORO.DriveMapping.Binding
+namespace TALRORO.WindowsPhoneDataEntities.MOD
 {
     public class BindableBase : ClassBase, INotifyPropertyChanged
     {
@@ -19,7 +20,7 @@ namespace TALRORO.DriveMapping.Binding
         /// <param name="value">The property value.</param>
         /// <param name="propertyName">Name of the property.</param>
         /// <returns>true if property has changed</returns>
-        protected bool SetProperty<T>(ref T storage, T value, string propertyName= null)
+        protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName= null)
         {
             // object.Equals also handles null on either side. When the values are equal, no event
             // fires and false is returned.

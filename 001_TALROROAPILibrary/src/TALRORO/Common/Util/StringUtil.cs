@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace TALRORO.DriveMapping.Code
+namespace TALRORO.Common.Util
 {
     public class StringUtil
     {
@@ -42,7 +42,7 @@ namespace TALRORO.DriveMapping.Code
             }
 
             if (path.StartsWith("//") && !path.StartsWith("/wellanoshare") && !path.StartsWith("/sharedtome")){
-                if(APIUtil.api_host.IndexOf("wellano") > 0){
+                if(TALRORO.Common.WellaNoSystem.Instance.Host.IndexOf("wellano") > 0){
                     path = "/wellanoshare" + path.Substring(1);
                 }
                 else
@@ -830,6 +830,68 @@ namespace TALRORO.DriveMapping.Code
             }
 
             return Convert.ToInt32(bStr, 2);
+        }
+
+        public static int StrToInt(string str, int defaultValue)
+        {
+            int num;
+            return int.TryParse(str, out num) ? num : defaultValue;
+        }
+
+        public static long StrToLong(string str, long defaultValue)
+        {
+            long num;
+            return long.TryParse(str, out num) ? num : defaultValue;
+        }
+
+        /// <summary>
+        /// The bytes of str in the given encoding, one char each, so that a header carries them.
+        /// </summary>
+        public static string StrToUTF8Encoder(string str, Encoding encoding)
+        {
+            if (string.IsNullOrEmpty(str))
+                return str;
+            return Encoding.GetEncoding(28591).GetString(encoding.GetBytes(str));
+        }
+
+        /// <summary>
+        /// Escapes a value for the API's query strings; null is sent as an empty value.
+        /// </summary>
+        public static string GetAPIEscapeDataString(string str)
+        {
+            return UriUtil.EscapeDataString(str);
+        }
+
+        private const string customKey = "TALRORO.FileStream";
+
+        /// <summary>
+        /// The reversible encoding that FileStream.ini keeps the password in.
+        /// </summary>
+        public static string EncryptCustomString(string str)
+        {
+            if (string.IsNullOrEmpty(str))
+                return "";
+            byte[] data = Encoding.UTF8.GetBytes(str);
+            for (int i = 0; i < data.Length; i++)
+                data[i] ^= (byte)customKey[i % customKey.Length];
+            return Convert.ToBase64String(data);
+        }
+
+        public static string DecryptCustomString(string str)
+        {
+            if (string.IsNullOrEmpty(str))
+                return "";
+            try
+            {
+                byte[] data = Convert.FromBase64String(str);
+                for (int i = 0; i < data.Length; i++)
+                    data[i] ^= (byte)customKey[i % customKey.Length];
+                return Encoding.UTF8.GetString(data);
+            }
+            catch (FormatException)
+            {
+                return "";
+            }
         }
     }
 }

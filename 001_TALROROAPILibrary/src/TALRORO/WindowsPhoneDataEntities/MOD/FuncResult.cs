@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace TALRORO.DriveMapping.MOD
+namespace TALRORO.WindowsPhoneDataEntities.MOD
 {
     /// <summary>
     /// Carries a call's outcome. Description starts empty rather than null; the other fields keep
