@@ -149,6 +149,11 @@ namespace TALRORO.Stubs.CloudServer
             return q.TryGetValue(key, out value) ? value : "";
         }
 
+        private static bool Is(Dictionary<string, string> q, string key, string value)
+        {
+            return string.Equals(Get(q, key), value, StringComparison.OrdinalIgnoreCase);
+        }
+
         /// <summary>
         /// Replies &lt;p&gt;RETURN_KEY=value&lt;/p&gt; lines from key, value pairs.
         /// </summary>
@@ -251,7 +256,7 @@ namespace TALRORO.Stubs.CloudServer
         #region account calls
         private void Logon(HttpListenerContext ctx, Dictionary<string, string> q)
         {
-            if (Get(q, "logoff") == "true")
+            if (Is(q, "logoff", "true"))
             {
                 lock (dataLock)
                     sessions.Remove(Get(q, "sesID"));
@@ -496,10 +501,10 @@ namespace TALRORO.Stubs.CloudServer
                 return;
             }
             int objType = Get(q, "objType") == "" ? 2 : int.Parse(Get(q, "objType"));
-            SearchOption option = Get(q, "recursive") == "false" ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories;
+            SearchOption option = Is(q, "recursive", "false") ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories;
             List<object> reply = new List<object>();
             int count = 0;
-            if (Get(q, "includeFolder") != "false")
+            if (!Is(q, "includeFolder", "false"))
             {
                 reply.AddRange(Item(a, dir, true));
                 count++;
@@ -620,7 +625,7 @@ namespace TALRORO.Stubs.CloudServer
             long fileSize = long.Parse((string)fields["fileSize0"]);
             long offset = long.Parse(Get(q, "offset") == "" ? "0" : Get(q, "offset"));
             byte[] data = (byte[])fields["Filedata"];
-            if (Get(q, "compressed") == "true")
+            if (Is(q, "compressed", "true"))
                 using (GZipStream gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -634,7 +639,7 @@ namespace TALRORO.Stubs.CloudServer
                 if (!pending.TryGetValue(key, out up))
                 {
                     if (offset > 0) { Status(ctx, 2, "No upload to continue at this offset."); return; }
-                    if (Get(q, "overwrite") == "false" && File.Exists(target)) { Status(ctx, 3, "The file already exists."); return; }
+                    if (Is(q, "overwrite", "false") && File.Exists(target)) { Status(ctx, 3, "The file already exists."); return; }
                     long existing = File.Exists(target) ? new FileInfo(target).Length : 0;
                     if (SpaceUsed(a.Username) - existing + fileSize > Quota) { Status(ctx, 10, "Not enough space."); return; }
                     up = new PendingUpload { FileSize = fileSize, DataFile = Path.Combine(Root, "pending", Guid.NewGuid().ToString("N")) };
@@ -669,7 +674,7 @@ namespace TALRORO.Stubs.CloudServer
             Account a = SessionAccount(q);
             if (a == null) { NoSession(ctx); return; }
             string local = Local(a, Get(q, "path"));
-            bool isFolder = Get(q, "isFolder") == "true";
+            bool isFolder = Is(q, "isFolder", "true");
             if (local == null || local == UserDir(a.Username) || (isFolder ? !Directory.Exists(local) : !File.Exists(local)))
             {
                 Status(ctx, 2, "The path does not exist.");
@@ -697,7 +702,7 @@ namespace TALRORO.Stubs.CloudServer
             string target = Path.Combine(Path.GetDirectoryName(source), name);
             if (File.Exists(target))
             {
-                if (Get(q, "overwrite") != "true") { Status(ctx, 3, "The file already exists."); return; }
+                if (!Is(q, "overwrite", "true")) { Status(ctx, 3, "The file already exists."); return; }
                 File.Delete(target);
             }
             File.Move(source, target);
@@ -746,7 +751,7 @@ namespace TALRORO.Stubs.CloudServer
                 Status(ctx, 4, "A folder can't be copied into itself.");
                 return;
             }
-            bool move = Get(q, "action") == "move";
+            bool move = Is(q, "action", "move");
             long size = files.Sum(f => new FileInfo(f).Length) + folders.Sum(f => Directory.GetFiles(f, "*", SearchOption.AllDirectories).Sum(x => new FileInfo(x).Length));
             if (!move && SpaceUsed(a.Username) + size > Quota) { Status(ctx, 10, "Not enough space."); return; }
             foreach (string file in files)

@@ -33,28 +33,26 @@ namespace TALRORO.APILibrary.API
                 if (mapResults.TryGetValue("RETURN_STATUS", out rtStatus))
                 {
                     fa.status = int.Parse(rtStatus);
-                    // The status is copied to both results, but the description for codes 1 to 4
-                    // goes only to fRet, so the caller of fa sees the code without the text.
                     fRet.status = int.Parse(rtStatus);
 
                     if (rtStatus != "0")
                     {
-                        fRet.Result = false;
+                        fa.Result = false;
                         if (rtStatus == "1")
                         {
-                            fRet.Description = DictUtil.GetResource("API.LogonFailed");
+                            fa.Description = DictUtil.GetResource("API.LogonFailed");
                         }
                         else if (rtStatus == "2")
                         {
-                            fRet.Description = DictUtil.GetResource("API.NoCameraPath");
+                            fa.Description = DictUtil.GetResource("API.NoCameraPath");
                         }
                         else if (rtStatus == "3")
                         {
-                            fRet.Description = DictUtil.GetResource("API.Permission");
+                            fa.Description = DictUtil.GetResource("API.Permission");
                         }
                         else if (rtStatus == "4")
                         {
-                            fRet.Description = DictUtil.GetResource("API.NoCamera");
+                            fa.Description = DictUtil.GetResource("API.NoCamera");
                         }
                     }
                     else
@@ -65,9 +63,7 @@ namespace TALRORO.APILibrary.API
                 else
                 {
                     fa.Result = false;
-                    // This message is set on fRet, which is not passed on, so fa carries no
-                    // description in this case.
-                    fRet.Description = DictUtil.GetResource("API.ServerUnknowError");
+                    fa.Description = DictUtil.GetResource("API.ServerUnknowError");
                 }
             }
             else

@@ -410,6 +410,9 @@ namespace TALRORO.APILibrary.API {
                 ReqCancellation = mReqCancellation,
                 ActionCallback = (obj) =>
                 {
+                    // Set once the result is handed on, so an exception thrown by retResult
+                    // itself is passed up rather than handing the same result on twice.
+                    bool handedOn = false;
                     try
                     {
                         if (!obj.Result)
@@ -434,6 +437,7 @@ namespace TALRORO.APILibrary.API {
                             // hands back the last failed result.
                             if (triedTimes >= 8 || stopped)
                             {
+                                handedOn = true;
                                 retResult(obj);
                                 return;
                             }
@@ -460,21 +464,25 @@ namespace TALRORO.APILibrary.API {
 
                             //sleep 1~6 s
                             Thread.Sleep(sleepTime);
+                            handedOn = true;
                             UploadBlock(files, fileUploadProgress, retResult, triedTimes+1);
                         }
                         else
                         {
+                            handedOn = true;
                             retResult(obj);
                         }
                     }
                     catch (OperationCanceledException oce)
                     {
+                        if (handedOn) throw;
                         LogUtil.Trace(files[0].FileName + " --- UploadBlock ---> " + oce.Message + "\r" + oce.StackTrace);
                         LogUtil.LogError(files[0].FileName + " --- UploadBlock ---> " + oce.Message + "\r" + oce.StackTrace);
                         retResult(obj);
                     }
                     catch (Exception e)
                     {
+                        if (handedOn) throw;
                         LogUtil.Trace(string.Format("{0}\r{1} --- {2} ---> {3} --- {4}", files[0].FileName, obj.status, obj.Description, e.Message, e.StackTrace));
                         LogUtil.LogError(string.Format("{0}\r{1} --- {2}  ---> {3} --- {4}", files[0].FileName, obj.status, obj.Description, e.Message, e.StackTrace));
                         retResult(obj);
