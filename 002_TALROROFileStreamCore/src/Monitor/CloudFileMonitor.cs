@@ -4,7 +4,6 @@ using TALRORO.Common.Util;
 using TALRORO.FileStreamCore.File;
 using System.Threading;
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using TALRORO.WindowsPhoneDataEntities.MOD.Params;
 using IO = System.IO;
 
 

@@ -8,7 +8,6 @@ using TALRORO.Common;
 using TALRORO.Common.Util;
 using TALRORO.FileStreamCore.File;
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using TALRORO.WindowsPhoneDataEntities.MOD.Params;
 
 namespace TALRORO.FileStreamCore.Monitor
 {
@@ -118,7 +117,7 @@ namespace TALRORO.FileStreamCore.Monitor
                         {
                             // The monitor entry is removed before the file is deleted, so the
                             // engine does not try to sync a file that is being removed.
-                            removeMonitorFile(file);
+                            removeMonitorFile(fi.CloudFilePath);
                              
                             FileSystemUtil.DeleteFile(file);
                         }

@@ -6,7 +6,6 @@ using TALRORO.FileStreamCore.File;
 using TALRORO.Common.Util;
 using TALRORO.APILibrary.API;
 using TALRORO.Common;
-using TALRORO.WindowsPhoneDataEntities.MOD.Params;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using System.IO;
 

@@ -58,7 +58,7 @@ namespace TALRORO.Common.Util
                 StringBuilder sb = new StringBuilder();
                 foreach (KeyValuePair<string, string> kv in values)
                     sb.Append(kv.Key).Append('=').Append(kv.Value).Append("\r\n");
-                File.WriteAllText(configFile, sb.ToString(), Encoding.UTF8);
+                File.WriteAllText(configFile, sb.ToString(), new UTF8Encoding(false));
             }
         }
     }

@@ -61,7 +61,7 @@ namespace TALRORO.Common.Util
                 try
                 {
                     string path = Path.Combine(logRoot, fileName);
-                    File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine, new UTF8Encoding(false));
                     FileInfo fi = new FileInfo(path);
                     if (MaxLogTrimLength > 0 && fi.Length > MaxLogTrimLength)
                     {
