@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 using TALRORO.Common.Util;
+using TALRORO.DriveMapping.Code;
 using TALRORO.DriveMapping.Code.WebDAV.Windows;
 
 namespace TALRORO.DriveMapping

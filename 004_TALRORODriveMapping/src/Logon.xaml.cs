@@ -397,6 +397,7 @@ namespace TALRORO.DriveMapping
                     WebBrowserPage w = new WebBrowserPage();
                     w.Owner = this;
                     w.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                    w.ResultCallback = Recieve;
                     w.SetLoadingURL(result.Description);
                     w.ShowDialog();
 
@@ -545,6 +546,16 @@ namespace TALRORO.DriveMapping
                 WindowState = WindowState.Normal;
             }
             this.Activate();
+        }
+
+        /// <summary>
+        /// Opens the SignUp window; its result comes back through IsSignUpNeedConfirm.
+        /// </summary>
+        private void hlSignUp_Click(object sender, RoutedEventArgs e)
+        {
+            SignUp signUp = new SignUp(this);
+            signUp.Owner = this;
+            signUp.ShowDialog();
         }
 
         private void Label_MouseDown(object sender, MouseButtonEventArgs e)

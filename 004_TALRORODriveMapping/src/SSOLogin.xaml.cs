@@ -106,7 +106,7 @@ namespace TALRORO.DriveMapping
 
                 WebDAVConfigHelper.Singleleton.SetValue("SessionID", WebDAVSystem.Instance.SessionID);
                 WebDAVConfigHelper.Singleleton.SetValue("Username", WebDAVSystem.Instance.CurrentCustomer.Username);
-                WebDAVConfigHelper.Singleleton.SetValue("Password", WebDAVSystem.Instance.CurrentCustomer.Password);
+                WebDAVConfigHelper.Singleleton.SetValue("Password", StringUtil.EncryptCustomString(WebDAVSystem.Instance.CurrentCustomer.Password));
                 WebDAVConfigHelper.Singleleton.SetValue("IsAutoLogon", "false");
 
                 TaskManager tm = new TaskManager();

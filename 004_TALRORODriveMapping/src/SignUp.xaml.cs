@@ -157,7 +157,7 @@ namespace TALRORO.DriveMapping
             if (sender == null)
             {
                 WebDAVConfigHelper.Singleleton.SetValue("Username", this.tbUserName.Text.Trim());
-                WebDAVConfigHelper.Singleleton.SetValue("Password", this.pbPassword.Password.Trim());
+                WebDAVConfigHelper.Singleleton.SetValue("Password", StringUtil.EncryptCustomString(this.pbPassword.Password.Trim()));
                 (_parentWindow as Logon).IsSignUpNeedConfirm = false;
             }
             else

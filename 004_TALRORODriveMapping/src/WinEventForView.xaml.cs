@@ -547,7 +547,7 @@ namespace TALRORO.DriveMapping
                         {
                             return ex.Message;
                         }
-                        WebDAV.ProxyServer.ExecRemoteMethod("CLEARDB", "");
+                        Code.WebDAV.ProxyServer.ExecRemoteMethod("CLEARDB", "");
                         // An empty string means success; any other string is shown as the error.
                         return "";
                     },
@@ -1006,6 +1006,37 @@ namespace TALRORO.DriveMapping
         /// The IsChecked test limits this to a real check. The setting is saved before logging
         /// starts.
         /// </summary>
+        /// <summary>
+        /// Saves the system options as WinSettings does: the start at Windows logon, the cache
+        /// limit in bytes (the box holds megabytes), then the settings through the view model.
+        /// </summary>
+        private void btnSave_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                {
+                    if (cbxEnableAutoRun.IsChecked.Value)
+                        run.SetValue("DriveMappingTool", "\"" + System.AppDomain.CurrentDomain.BaseDirectory + "MapDrive.exe\" autorun");
+                    else
+                        run.DeleteValue("DriveMappingTool", false);
+                }
+                long maxCacheSize = TALRORO.Common.Util.StringUtil.StrToLong(tbMaxCacheSize.Text, 0);
+                maxCacheSize = maxCacheSize > 0 ? maxCacheSize * 1024L * 1024L : 5L * 1024L * 1024L * 1024L;
+                WebDAVConfigHelper.Singleleton.SetValue("MaximumCacheSize", maxCacheSize.ToString());
+            }
+            catch (Exception ex)
+            {
+                LogUtil.LogError(ex);
+            }
+            StaticView.vmSettings.SaveData(cbxEnableAutoRun.IsChecked.Value, cbxEnableSubst.IsChecked.Value, tsbEnableAutoLock.IsTurnOn,
+                cbxEnableShellExtension.IsChecked.Value, cbxEnableSynchronize.IsChecked.Value, Int64.Parse(txtSynchronizeTime.Text), cbxSyncCacheEngine.IsChecked.Value);
+            if (TALRORO.Common.Util.StringUtil.StrToBool(WebDAVConfigHelper.Singleleton.GetValue("IsInstallShellExtensionSuccess")))
+                Control.CustomMsgBox.Show(GetResString("SaveSettingsSuccess"), this);
+            else
+                Control.CustomMsgBox.Show(GetResString("SaveSettingsNeedPermission"), this);
+        }
+
         private void chbEventLog_Checked(object sender, RoutedEventArgs e)
         {
             if (this.chbEventLog.IsChecked == true)
@@ -1216,7 +1247,7 @@ namespace TALRORO.DriveMapping
                 (
                     () =>
                     {
-                        return null;
+                        return Code.WebDAV.Windows.WindowsWebDAV.ConvertToSubstDrives();
                     },
                     (res) =>
                     {
@@ -1253,7 +1284,7 @@ namespace TALRORO.DriveMapping
                 (
                     () =>
                     {
-                        return null;
+                        return Code.WebDAV.Windows.WindowsWebDAV.RepairSubstDrives();
                     },
                     (res) =>
                     {

@@ -24,6 +24,8 @@ using System.Threading;
 
 namespace TALRORO.DriveMapping
 {
+    using TALRORO.DriveMapping.Code;
+
     public partial class WinSettings : WindowBase
     {
         private List<Grid> _listGrid;
@@ -93,7 +95,7 @@ namespace TALRORO.DriveMapping
         private void InitCacheInfo()
         {
             long customerID = Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID;
-            string cacheDir = "";
+            string cacheDir = TALRORO.API.WebDAVCacheDir.GetCacheRootPath() + "\\" + customerID;
             if (StaticView.vmSettings.EnableSyncCacheEngine)
             {
                 cacheDir = cacheDir.Replace("\\" + customerID.ToString(), "\\LocalCache\\" + customerID.ToString());
@@ -146,7 +148,7 @@ namespace TALRORO.DriveMapping
         {
             try
             {
-                int current = Code.StringUtil.StrToInt((sender as Control.ControlTabHeaderButton).Tag);
+                int current = StringUtil.StrToInt((sender as Control.ControlTabHeaderButton).Tag);
                 // Reselecting the current tab does nothing, which also avoids a second profile
                 // refresh for tabs 0 and 1.
                 if (record == current)
@@ -312,11 +314,12 @@ namespace TALRORO.DriveMapping
                 {
                     // The box holds megabytes; a zero, negative or unparsable entry falls back to
                     // 5 GiB, e.g. 200 becomes 209,715,200 bytes.
-                    long maxCacheSize = Code.StringUtil.StrToLong(tbMaxCacheSize.Text);
+                    long maxCacheSize = StringUtil.StrToLong(tbMaxCacheSize.Text);
                     if (maxCacheSize > 0)
                         maxCacheSize = maxCacheSize * 1024L * 1024L;
                     else
                         maxCacheSize = 5L * 1024L * 1024L * 1024L;
+                    WebDAVConfigHelper.Singleleton.SetValue("MaximumCacheSize", maxCacheSize.ToString());
 
                     this.InitCacheInfo();
                 }
@@ -339,7 +342,7 @@ namespace TALRORO.DriveMapping
                                     );
                 // The confirmation text depends on a flag the shell extension installer writes to
                 // config, not on whether SaveData succeeded.
-                if (Code.StringUtil.StrToBool(WebDAVConfigHelper.Singleleton.GetValue("IsInstallShellExtensionSuccess")))
+                if (StringUtil.StrToBool(WebDAVConfigHelper.Singleleton.GetValue("IsInstallShellExtensionSuccess")))
                     CustomMsgBox.Show(GetResString("SaveSettingsSuccess"), this);
                 else
                     CustomMsgBox.Show(GetResString("SaveSettingsNeedPermission"), this);
@@ -1184,7 +1187,7 @@ namespace TALRORO.DriveMapping
                 ShowLoading(GetResString("ConvertToSubstDriveAnimationStr"), true);
                 AsyncUI.AsyncRun<List<string>>(() =>
                 {
-                    return null;
+                    return Code.WebDAV.Windows.WindowsWebDAV.ConvertToSubstDrives();
                 }, (List<string> res) =>
                 {
                     HideLoading();
@@ -1220,7 +1223,7 @@ namespace TALRORO.DriveMapping
                 ShowLoading(GetResString("RepairSubstDriveAnimationStr"), true);
                 AsyncUI.AsyncRun<List<string>>(() =>
                 {
-                    return null;
+                    return Code.WebDAV.Windows.WindowsWebDAV.RepairSubstDrives();
                 }, (List<string> res) =>
                 {
                     this.btnRepairSubstDrive.IsEnabled = true;

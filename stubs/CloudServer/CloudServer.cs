@@ -228,6 +228,8 @@ namespace TALRORO.Stubs.CloudServer
                 case "/api/secure/verifydevice.aspx": VerifyDevice(ctx, q); return;
                 case "/secure/mobiletfactorauthentication.aspx": DevicePage(ctx, q); return;
                 case "/secure/forgotpassword.aspx": ForgotPassword(ctx, q); return;
+                case "/secure/software-signin.aspx": SingleSignOn(ctx, q); return;
+                case "/secure/autologon.aspx": Billing(ctx, q); return;
                 case "/api/secure/getaccountbalance.aspx": AccountBalance(ctx, q); return;
                 case "/api/secure/sendemail.aspx": SendEmail(ctx, q); return;
                 case "/api/mapdrive/update.aspx": UpdateInfo(ctx, q); return;
@@ -283,7 +285,7 @@ namespace TALRORO.Stubs.CloudServer
         {
             Account a = SessionAccount(q);
             if (a == null) { NoSession(ctx); return; }
-            Reply(ctx, "STATUS", 0, "CUSTOMERID", a.CustomerID, "USERNAME", a.Username, "USERTYPE", "Free",
+            Reply(ctx, "STATUS", 0, "CUSTOMERID", a.CustomerID, "USERNAME", a.Username, "PASSWORD", a.Password, "USERTYPE", "Free",
                 "EMAIL", a.Email, "FIRSTNAME", a.FirstName, "LASTNAME", a.LastName);
         }
 
@@ -378,6 +380,36 @@ namespace TALRORO.Stubs.CloudServer
             }
             WriteMail(a.Email, "Your password", "Hello " + a.Username + ",\n\nyour password is: " + a.Password + "\n");
             Send(ctx, "<html><body>Your password has been sent to your email address.</body></html>", "text/html");
+        }
+
+        /// <summary>
+        /// The single sign-on page the app shows in its browser: a sign-in form whose success
+        /// page hands "ok|user|session" to the app through window.external.notify.
+        /// </summary>
+        private void SingleSignOn(HttpListenerContext ctx, Dictionary<string, string> q)
+        {
+            Account a;
+            lock (dataLock)
+                accounts.TryGetValue(Get(q, "username"), out a);
+            if (a == null || a.Password != Get(q, "password"))
+            {
+                string error = Get(q, "username").Length > 0 ? "<p>Invalid username or password.</p>" : "";
+                Send(ctx, "<html><body>" + error + "<form method=\"post\">Username: <input name=\"username\"/> Password: <input type=\"password\" name=\"password\"/>"
+                    + "<input type=\"submit\" value=\"Sign in\"/></form></body></html>", "text/html");
+                return;
+            }
+            string sessionID = Guid.NewGuid().ToString("N");
+            lock (dataLock)
+                sessions[sessionID] = a.Username;
+            Send(ctx, "<html><body>Signed in.<script>window.external.notify('ok|" + a.Username + "|" + sessionID + "');</script></body></html>", "text/html");
+        }
+
+        /// <summary>
+        /// The account pages (deposit, subscribe) are billing, which the stand-in doesn't have.
+        /// </summary>
+        private void Billing(HttpListenerContext ctx, Dictionary<string, string> q)
+        {
+            Send(ctx, "<html><body>Payments are not available here: the account stays on the unpaid free plan.</body></html>", "text/html");
         }
 
         private void AccountBalance(HttpListenerContext ctx, Dictionary<string, string> q)

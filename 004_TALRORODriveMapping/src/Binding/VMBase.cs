@@ -3,6 +3,7 @@ using System.Threading;
 using System.Management;
 using TALRORO.FileStreamCore;
 using TALRORO.Common;
+using TALRORO.WindowsPhoneDataEntities.MOD;
 
 namespace TALRORO.DriveMapping.Binding
 {

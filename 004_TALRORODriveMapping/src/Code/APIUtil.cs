@@ -17,11 +17,9 @@ using System.Xml.Linq;
 using System.Security.Principal;
 using System.Security;
 using TALRORO.Common.Util;
-using TALRORO.DAL;
 using TALRORO.APILibrary;
 using TALRORO.APILibrary.API;
 using TALRORO.APILibrary.MOD;
-using TALRORO.WindowsPhoneDataEntities.CONST;
 using TALRORO.Common;
 
 

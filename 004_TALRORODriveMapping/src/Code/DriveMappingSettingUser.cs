@@ -8,6 +8,8 @@ namespace TALRORO.DriveMapping.Code
         AllUser,
         SpecifiedUser,
         SubGroup,
-        History
+        History,
+        Admin,
+        User
     }
 }

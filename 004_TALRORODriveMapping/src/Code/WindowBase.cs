@@ -7,9 +7,7 @@ using System.Windows.Interop;
 
 using TALRORO.DriveMapping.Control;
 using TALRORO.DriveMapping.Code;
-using TALRORO.DriveMapping.Core;
 using TALRORO.Common.Util;
-using TALRORO.DriveMapping.Common.Util;
 using System.Reflection;
 using System.Windows.Threading;
 

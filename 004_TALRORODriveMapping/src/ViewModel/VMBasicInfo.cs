@@ -2,8 +2,8 @@ using System;
 using System.Windows;
 using TALRORO.APILibrary.API;
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using TALRORO.WindowsPhoneDataEntities.Request;
 using TALRORO.DriveMapping.Code;
+using TALRORO.DriveMapping.Binding;
 using TALRORO.DriveMapping.Control;
 
 namespace TALRORO.DriveMapping.ViewModel

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code;
+using TALRORO.DriveMapping.Binding;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 
 namespace TALRORO.DriveMapping.ViewModel

@@ -20,7 +20,7 @@ namespace TALRORO.Common
         public string SrcID { get; set; }
         public string RefID { get; set; }
         public bool IsTestHost { get; set; }
-        public bool UseHttps { get; set; }
+        public bool UseHttps { get; set; } = true;
         public ICustomers Customer { get; set; }
         public volatile bool IsShuttingDown;
 

@@ -4,8 +4,6 @@ using System.Windows.Forms;
 using System.Threading;
 using TALRORO.FileStreamCore;
 using TALRORO.DriveMapping.Code.NotifyTrayIcon;
-using TALRORO.DriveMapping.Native.Win32;
-using TALRORO.DriveMapping.Native;
 using System.Web;
 
 namespace TALRORO.DriveMapping.Code.Monitor

@@ -9,7 +9,6 @@ using System.Security.Permissions;
 using System.ServiceProcess;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using TALRORO.Common.Extensions;
 using TALRORO.Common.Util;
 
 namespace TALRORO.DriveMapping.Code.WebDAV.Windows
@@ -1091,6 +1090,47 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// Maps each WebDAV drive again as a subst drive over the same address; the drives that
+		/// failed come back by name.
+		/// </summary>
+		public static List<string> ConvertToSubstDrives()
+		{
+			List<string> failed = new List<string>();
+			foreach (DirInfo dir in new WindowsWebDAV().ScanDrive().Where(d => d.driveType == DirInfo.DirType.WebDAV))
+			{
+				try
+				{
+					WindowsWebDAV web = new WindowsWebDAV();
+					web.SetupWebDAVURL(dir.driveURL);
+					web.UninstallByLetter(dir.driveLetter);
+					web.Install(dir.driveName, dir.driveLetter[0], true);
+				}
+				catch (Exception ex)
+				{
+					LogUtil.LogError(ex);
+					failed.Add(dir.driveName + " (" + dir.driveLetter + ":)");
+				}
+			}
+			return failed;
+		}
+
+		/// <summary>
+		/// Repairs each subst drive; the drives that failed come back by name.
+		/// </summary>
+		public static List<string> RepairSubstDrives()
+		{
+			List<string> failed = new List<string>();
+			foreach (DirInfo dir in new WindowsWebDAV().ScanDrive().Where(d => d.driveType == DirInfo.DirType.Subst))
+			{
+				WindowsWebDAV web = new WindowsWebDAV();
+				web.SetupWebDAVURL(dir.driveURL);
+				if (!web.Repair(dir.driveLetter[0]))
+					failed.Add(dir.driveName + " (" + dir.driveLetter + ":)");
+			}
+			return failed;
 		}
 
 		public static void RuninService(string methodName)

@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using TALRORO.Common;
+using TALRORO.Common.Util;
+using TALRORO.DriveMapping.Code;
+using TALRORO.WindowsPhoneDataEntities.MOD;
+using Xunit;
+
+namespace TALRORO.Tests
+{
+    /// <summary>
+    /// The app's log-on logic through APIUtil against the stand-in; the windows themselves run
+    /// only on Windows.
+    /// </summary>
+    [Collection("Cloud")]
+    public class MapDriveTests
+    {
+        private readonly CloudFixture cloud;
+
+        public MapDriveTests(CloudFixture cloud)
+        {
+            this.cloud = cloud;
+        }
+
+        [Fact]
+        public void LogOnVerifiesTheDeviceFirstAndThenOpensTheSession()
+        {
+            string user = cloud.NewUser("pw1");
+            AsyncResult<bool> wrong = APIUtil.Instance.Logon(user, "nope");
+            Assert.False(wrong.Result);
+            Assert.Equal(2, wrong.StatusCode);
+            Assert.Equal("Invalid username or password.", wrong.Description);
+            Assert.Equal("Username or password is required.", APIUtil.Instance.Logon(user, "").Description);
+
+            AsyncResult<bool> device = APIUtil.Instance.Logon(user, "pw1");
+            Assert.Equal(69, device.StatusCode);
+            Assert.StartsWith(cloud.BaseUrl + "/secure/mobiletfactorauthentication.aspx?sesID=" + WebDAVSystem.Instance.SessionID, device.Description);
+            Assert.Equal(2, APIUtil.Instance.APIVerifyDevice().status);
+            new System.Net.WebClient().DownloadString(device.Description);
+            Assert.True(APIUtil.Instance.APIVerifyDevice().Result);
+
+            AsyncResult<bool> logon = APIUtil.Instance.Logon(user, "pw1");
+            Assert.True(logon.Result);
+            Assert.Equal(0, logon.StatusCode);
+            Assert.Equal(user + "@example.com", WebDAVSystem.Instance.CurrentCustomer.EmailAddr);
+            Assert.Equal(WebDAVSystem.Instance.SessionID, WellaNoSystem.Instance.SessionID);
+
+            Assert.Equal("", APIUtil.Instance.GetResellerInfo(WebDAVSystem.Instance.SessionID));
+            Assert.Equal(cloud.BaseUrl, APIUtil.api_host);
+            Assert.Equal(cloud.BaseUrl + "/webdav/" + user, APIUtil.Instance.GetWebDAVURL(false));
+            Assert.Equal("Z", APIUtil.Instance.GetSettings().DefaultPathsToMap[0].Drive_Letter.ToString());
+            Assert.True(APIUtil.Instance.CheckPath("/"));
+        }
+
+        [Fact]
+        public void TheAppAndTheServiceShareOneStoreReadAfresh()
+        {
+            WebDAVConfigHelper.Singleleton.SetValue("Username", "shared");
+            Assert.Equal("shared", TALRORO.Common.Util.Singleton<AppConfig>.Instance.GetValue("Username"));
+            string file = Path.Combine(cloud.Dir, "FileStream.ini");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("Username=shared", "Username=edited"));
+            Assert.Equal("edited", WebDAVConfigHelper.Singleleton.GetValue("USERNAME"));
+            Assert.Equal("secret", StringUtil.DecryptCustomString(StringUtil.EncryptCustomString("secret")));
+            Assert.NotEqual("secret", StringUtil.EncryptCustomString("secret"));
+        }
+    }
+}
