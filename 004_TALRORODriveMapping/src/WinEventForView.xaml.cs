@@ -421,7 +421,7 @@ namespace TALRORO.DriveMapping
                             {
                                 // The stored password is updated only after the server confirms
                                 // the change.
-                                WebDAVConfigHelper.Singleleton.SetValue("Password", newPassword);
+                                WebDAVConfigHelper.Singleleton.SetValue("Password", TALRORO.Common.Util.StringUtil.EncryptCustomString(newPassword));
                                 Control.CustomMsgBox.Show(WindowBase.GetResString("ChangePWDSuccess"), this);
                             }
                             else

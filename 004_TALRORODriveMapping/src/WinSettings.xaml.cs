@@ -440,7 +440,7 @@ namespace TALRORO.DriveMapping
                         {
                             // The stored password is replaced only after the server confirms the
                             // change, so config and server stay in step on failure.
-                            WebDAVConfigHelper.Singleleton.SetValue("Password", newPassword);
+                            WebDAVConfigHelper.Singleleton.SetValue("Password", TALRORO.Common.Util.StringUtil.EncryptCustomString(newPassword));
                             CustomMsgBox.Show(GetResString("ChangePWDSuccess"), this);
                         }
                         else
