@@ -31,16 +31,16 @@ namespace WPFLocalizeExtension.Engine
 
         public ILocalizationProvider DefaultProvider { get; private set; }
 
-        public bool DisableCache { get; private set; }
-
         public static void SetDefaultProvider(DependencyObject obj, ILocalizationProvider provider)
         {
             instance.DefaultProvider = provider;
         }
 
+        /// <summary>
+        /// Values are not cached here, so there is nothing to turn off.
+        /// </summary>
         public static void SetDisableCache(DependencyObject obj, bool value)
         {
-            instance.DisableCache = value;
         }
     }
 }

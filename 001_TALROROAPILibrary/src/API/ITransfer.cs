@@ -13,9 +13,7 @@ namespace TALRORO.APILibrary.API
     public enum UploadFileStatusCode
     {
         Succeed = 0,
-        NotLogOn = 1,
-        StartPosInvalid = 2,
-        NoSpace = 10
+        StartPosInvalid = 2
     }
 
     /// <summary>

@@ -14,12 +14,10 @@ namespace TALRORO.Common
             get { return instance; }
         }
 
-        public string AppName { get; set; }
         public string Host { get; set; }
         public string SessionID { get; set; }
         public string SrcID { get; set; }
         public string RefID { get; set; }
-        public bool IsTestHost { get; set; }
         public bool UseHttps { get; set; } = true;
         public ICustomers Customer { get; set; }
         public volatile bool IsShuttingDown;
@@ -41,11 +39,9 @@ namespace TALRORO.Common
         /// </summary>
         public void StartApp(string appName, string host, string srcID, string refID, bool isTestHost, bool useHttps)
         {
-            AppName = appName;
             Host = host;
             SrcID = srcID;
             RefID = refID;
-            IsTestHost = isTestHost;
             UseHttps = useHttps;
             IsShuttingDown = false;
         }

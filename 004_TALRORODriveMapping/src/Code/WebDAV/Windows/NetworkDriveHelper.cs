@@ -44,15 +44,10 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
 
         public void MapDrive()
         {
-            MapDrive(null, null);
-        }
-
-        public void MapDrive(string username, string password)
-        {
             NETRESOURCE resource = new NETRESOURCE { dwType = RESOURCETYPE_DISK, lpLocalName = LocalName, lpRemoteName = ShareName };
             if (Force && LocalName != null)
                 WNetCancelConnection2(LocalName, 0, true);
-            int result = WNetAddConnection2(resource, password, username, Persistent ? CONNECT_UPDATE_PROFILE : 0);
+            int result = WNetAddConnection2(resource, null, null, Persistent ? CONNECT_UPDATE_PROFILE : 0);
             if (result != 0)
                 throw new Win32Exception(result);
         }
