@@ -47,7 +47,9 @@ namespace TALRORO.APILibrary.API
         protected override void GetValueFromServer(FuncResult<List<ObjItemBase>> fres)
         {
             base.GetValueFromServer(fres);
-            int count = StringUtil.StrToInt(Value("RETURN_COUNT", 0), 0);
+            string countText;
+            mapResults.TryGetValue("RETURN_COUNT", out countText);
+            int count = StringUtil.StrToInt(countText, 0);
             if (count == 0)
                 return;
             List<ObjItemBase> list = new List<ObjItemBase>();
@@ -56,13 +58,6 @@ namespace TALRORO.APILibrary.API
                 list.Add(ReadItem(mapResults, i));
             }
             fres.ObjValue = list;
-        }
-
-        private string Value(string key, int index)
-        {
-            string value;
-            mapResults.TryGetValue(index == 0 ? key : key + "_" + index, out value);
-            return value;
         }
 
         /// <summary>
