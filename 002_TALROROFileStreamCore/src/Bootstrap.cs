@@ -17,7 +17,7 @@ namespace TALRORO.FileStreamCore
             WellaNoSystem.Instance.IsShuttingDown = true;
             WellaNoSystem.Instance.StartApp("", "www.cloudservice.example", "YOUR_CLIENT_ID", "10", false, true);
 
-            DictUtil.SettingsFilePath = AppDomain.CurrentDomain.BaseDirectory + "settings.ini";
+            DictUtil.SettingsFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.ini");
             DictUtil.SetSettingsFilePath();
             string logFolderPath = FileCaceUtil.GetBaseDirectory() + Path.DirectorySeparatorChar + "Log";
             if (!Directory.Exists(logFolderPath))

@@ -24,6 +24,8 @@ namespace TALRORO.DriveMapping
         {
             if (args.Contains("CheckShellExtension", StringComparer.OrdinalIgnoreCase))
             {
+                // Its message boxes need the App's resources, so the App is made first.
+                new App().InitializeComponent();
                 CheckShellExtension();
                 return;
             }

@@ -493,15 +493,16 @@ namespace TALRORO.DriveMapping
             System.Diagnostics.Process.Start(APIUtil.api_host + APIURLsPool.API_FogotPassword);
         }
 
-        public Boolean IsSignUpNeedConfirm
+        public Boolean? IsSignUpNeedConfirm
         {
-            get { return (Boolean)GetValue(IsSignUpNeedConfirmProperty); }
+            get { return (Boolean?)GetValue(IsSignUpNeedConfirmProperty); }
             set { SetValue(IsSignUpNeedConfirmProperty, value); }
         }
 
         // Using a DependencyProperty as the backing store for IsSignUpNeedConfirm.  This enables animation, styling, binding, etc...
+        // It starts unset (null), so the first sign-up's outcome, false or true, is a change.
         public static readonly DependencyProperty IsSignUpNeedConfirmProperty =
-            DependencyProperty.Register("IsSignUpNeedConfirm", typeof(Boolean), typeof(WindowBase), new PropertyMetadata(false, IsSignUpNeedConfirm_changed));
+            DependencyProperty.Register("IsSignUpNeedConfirm", typeof(Boolean?), typeof(WindowBase), new PropertyMetadata(null, IsSignUpNeedConfirm_changed));
 
         /// <summary>
         /// A change of value logs on automatically if a password is saved; otherwise it fills only

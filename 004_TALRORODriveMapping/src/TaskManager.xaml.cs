@@ -270,7 +270,7 @@ namespace TALRORO.DriveMapping
 
         private void btnEventLog_Click(object sender, RoutedEventArgs e)
         {
-            WinEventLog.Show(0, this);
+            WinEventLog.Show(6, this);
         }
 
         private void btnLogOff_Click(object sender, RoutedEventArgs e)

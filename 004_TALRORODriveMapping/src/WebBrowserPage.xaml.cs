@@ -22,7 +22,8 @@ namespace TALRORO.DriveMapping
 
         public void SetLoadingURL(string url)
         {
-            this.RedirectTo(url);
+            // The page opens once the window has loaded: its loading overlay needs a shown owner.
+            this.Loaded += (sender, e) => this.RedirectTo(url);
         }
 
         protected override void OnClosed(EventArgs e)

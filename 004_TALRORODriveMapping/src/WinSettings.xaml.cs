@@ -95,7 +95,8 @@ namespace TALRORO.DriveMapping
         private void InitCacheInfo()
         {
             long customerID = Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID;
-            string cacheDir = TALRORO.API.WebDAVCacheDir.GetCacheRootPath() + "\\" + customerID;
+            // The engine's cache, the folder that ProxyServer's CLEARDB empties.
+            string cacheDir = TALRORO.API.WebDAVCacheDir.GetCacheRootPath() + "\\Cache";
             if (StaticView.vmSettings.EnableSyncCacheEngine)
             {
                 cacheDir = cacheDir.Replace("\\" + customerID.ToString(), "\\LocalCache\\" + customerID.ToString());

@@ -48,6 +48,10 @@ namespace TALRORO.Tests
             Assert.Equal("", APIUtil.Instance.GetResellerInfo(WebDAVSystem.Instance.SessionID));
             Assert.Equal(cloud.BaseUrl, APIUtil.api_host);
             Assert.Equal(cloud.BaseUrl + "/webdav/" + user, APIUtil.Instance.GetWebDAVURL(false));
+            WebDAVConfigHelper.Singleleton.SetValue("APIHost", "https://" + Config.BasicHost);
+            Assert.False(Config.IsTestHost);
+            WebDAVConfigHelper.Singleleton.SetValue("APIHost", cloud.BaseUrl);
+            Assert.True(Config.IsTestHost);
             Assert.Equal("Z", APIUtil.Instance.GetSettings().DefaultPathsToMap[0].Drive_Letter.ToString());
             Assert.True(APIUtil.Instance.CheckPath("/"));
         }

@@ -59,18 +59,20 @@ namespace TALRORO.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(cloud.UserFile(user, "/pics/sub/b.txt")));
             File.WriteAllText(cloud.UserFile(user, "/pics/a.txt"), "gone soon");
             File.WriteAllText(cloud.UserFile(user, "/pics/sub/b.txt"), new string('b', 1000));
+            File.WriteAllText(cloud.UserFile(user, "/pics/sub/c.txt"), "gone too");
             File.WriteAllText(cloud.UserFile(user, "/pics/c.part"), "partial");
             string local = Path.Combine(cloud.Dir, "down-" + user);
 
             MonitorTask task = Task(local, "/pics", "DOWNLOADING");
             Assert.Equal(TaskType.DOWNLOADING, task.Type);
             task.Start();
-            WaitFor(() => File.Exists(Path.Combine(local, "a.txt")) && File.Exists(Path.Combine(local, "sub", "b.txt")));
+            WaitFor(() => File.Exists(Path.Combine(local, "a.txt")) && File.Exists(Path.Combine(local, "sub", "b.txt")) && File.Exists(Path.Combine(local, "sub", "c.txt")));
             task.Stop();
             Assert.False(File.Exists(Path.Combine(local, "c.part")));
 
             File.AppendAllText(cloud.UserFile(user, "/pics/sub/b.txt"), "tail");
             File.Delete(cloud.UserFile(user, "/pics/a.txt"));
+            File.Delete(cloud.UserFile(user, "/pics/sub/c.txt"));
             long before = Downloaded();
             task.Start();
             WaitFor(() => new FileInfo(Path.Combine(local, "sub", "b.txt")).Length == 1004);
@@ -78,6 +80,7 @@ namespace TALRORO.Tests
             Assert.Equal(new string('b', 1000) + "tail", File.ReadAllText(Path.Combine(local, "sub", "b.txt")));
             Assert.Equal(before + 4, Downloaded());
             Assert.False(File.Exists(Path.Combine(local, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(local, "sub", "c.txt")));
         }
 
         [Fact]

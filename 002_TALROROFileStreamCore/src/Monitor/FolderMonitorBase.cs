@@ -88,13 +88,13 @@ namespace TALRORO.FileStreamCore.Monitor
         }
 
         private DateTime dtLastDirScanning;
-        private void ScanLocalFolderToDelete(List<ObjItemBase> cloudItems, String localParent)
+        private void ScanLocalFolderToDelete(List<ObjItemBase> cloudItems, String localParent, bool isSubFolder = false)
         {
             DateTime dtNow = DateTime.Now;
             TimeSpan ts = dtNow.Subtract(dtLastDirScanning);
             // On the first call dtLastDirScanning is DateTime.MinValue, so the gap is huge and the
-            // scan runs.
-            if (ts.TotalMinutes < 5)//5 minuts
+            // scan runs. Subfolders belong to the scan that already passed this check.
+            if (ts.TotalMinutes < 5 && !isSubFolder)//5 minuts
                 return;
 
             dtLastDirScanning=DateTime.Now;
@@ -151,7 +151,7 @@ namespace TALRORO.FileStreamCore.Monitor
                     }
                 }
                 else
-                    ScanLocalFolderToDelete(cloudItems, folder); //ensure that the local folder has same structure with cloud folder.
+                    ScanLocalFolderToDelete(cloudItems, folder, true); //ensure that the local folder has same structure with cloud folder.
             }
 
         }

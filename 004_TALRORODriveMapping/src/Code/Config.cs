@@ -14,9 +14,13 @@ namespace TALRORO.DriveMapping.Code
         public static string BasicHost = "www.cloudservice.example";
         public static string BasicHostVosibiz = "www.cloudservice-business.example";
 
+        /// <summary>
+        /// A host the user pointed at a plain-http address; GetResellerInfo keeps the scheme, so
+        /// the production host stays https.
+        /// </summary>
         public static bool IsTestHost
         {
-            get { return !string.IsNullOrEmpty(WebDAVConfigHelper.Singleleton.GetValue("APIHost")); }
+            get { return (WebDAVConfigHelper.Singleleton.GetValue("APIHost") ?? "").StartsWith("http://", StringComparison.OrdinalIgnoreCase); }
         }
 
         public static string SecureUrlBase

@@ -13,11 +13,11 @@ namespace TALRORO.DriveMapping.Code
             FTPDrive
         }
 
-        public string driveLetter;
-        public string driveName;
-        public string driveURL;
-        public string cloudPath;
-        public string customerID;
-        public DirType driveType;
+        public string driveLetter { get; set; }
+        public string driveName { get; set; }
+        public string driveURL { get; set; }
+        public string cloudPath { get; set; }
+        public string customerID { get; set; }
+        public DirType driveType { get; set; }
     }
 }

@@ -8,11 +8,11 @@ namespace TALRORO.Common.Util
     /// <summary>
     /// Reads key=value text files: the program's settings.ini, and the resource files of texts
     /// (Resource.txt for the app, APIContent.txt for the API.* messages). When nothing has set the
-    /// resource files, they are found beside the program in Resources/en-us.
+    /// resource files, they are found beside this library in Resources/en-us.
     /// </summary>
     public class DictUtil
     {
-        private static readonly string defaultResDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "en-us");
+        private static readonly string defaultResDir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(DictUtil).Assembly.CodeBase).LocalPath), "Resources", "en-us");
         private static Dictionary<string, string> settings = new Dictionary<string, string>();
         private static readonly Dictionary<string, Dictionary<string, string>> files = new Dictionary<string, Dictionary<string, string>>();
 
