@@ -21,9 +21,13 @@ namespace TALRORO.Tests
             this.cloud = cloud;
         }
 
+        /// <summary>
+        /// Mono's watcher reports a local rename as a delete and a create, and the engine sends a
+        /// delete after 30 s, so a wait lasts longer than that.
+        /// </summary>
         private static void WaitFor(Func<bool> condition)
         {
-            DateTime end = DateTime.Now.AddSeconds(30);
+            DateTime end = DateTime.Now.AddSeconds(60);
             while (!condition())
             {
                 Assert.True(DateTime.Now < end, "timed out");
