@@ -57,10 +57,17 @@ namespace WebDAVProxyCoreSvc
                     }
                     else if (string.Compare(lastUsername, username, true) != 0)
                     {
-                        // A changed username (compared case-insensitively) only clears the session
-                        // on this pass; the settings are read on the next pass, about 1 s later.
+                        // A changed username (compared case-insensitively) clears the session and
+                        // stops the running task on this pass; the settings are read on the next
+                        // pass, about 1 s later, and the task starts again with the new account.
                         WellaNoSystem.Instance.SessionID = "";
                         lastUsername = username;
+                        if (fileSyncTask != null)
+                        {
+                            LogUtil.LogError("Username=" + username + ", stopped, the account changed; taskID=" + fileSyncTask.TaskID + ".");
+                            fileSyncTask.Stop();
+                            fileSyncTask = null;
+                        }
                     }
                     else
                     {
@@ -260,7 +267,12 @@ namespace WebDAVProxyCoreSvc
                         fss.Start();
                     });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // Logged and passed on, so the service does not report a start that did nothing.
+                LogUtil.LogError(ex);
+                throw;
+            }
         }
 
         protected override void OnPause()
@@ -281,7 +293,8 @@ namespace WebDAVProxyCoreSvc
             // check of IsShuttingDown.
             WellaNoSystem.Instance.IsShuttingDown = true;
             base.OnStop();
-            fss.Stop();
+            if (fss != null)
+                fss.Stop();
             Thread.Sleep(1000);
         }
 

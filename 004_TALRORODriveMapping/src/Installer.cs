@@ -75,15 +75,14 @@ namespace TALRORO.DriveMapping
                     catch { }
                 }
 
-                // Waits for this launched explorer to exit, then starts one more; the second start
-                // is the instance that stays running.
+                // Waits a while for this launched explorer to exit, then starts one more, which
+                // stays running; one that is still running has become the shell itself.
                 Process explorer = new Process();
                 explorer.StartInfo.FileName = "explorer.exe";
                 explorer.StartInfo.UseShellExecute = true;
                 explorer.Start();
-                explorer.WaitForExit();
-
-                Process.Start("explorer.exe");
+                if (explorer.WaitForExit(10000))
+                    Process.Start("explorer.exe");
             }
             else
             {
@@ -144,11 +143,13 @@ namespace TALRORO.DriveMapping
 
             try
             {
-                var _path = System.Environment.GetEnvironmentVariable("Path", EnvironmentVariableTarget.Machine);
+                // The machine Path is read as stored, so references such as %SystemRoot% stay.
+                Microsoft.Win32.RegistryKey envKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager\Environment", true);
+                var _path = (string)envKey.GetValue("Path", "", Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames);
 
-                // The containment test ignores case, so a folder already listed in any casing is
-                // not added twice; an empty machine Path gets the folder alone.
-                if (string.IsNullOrEmpty(_path) || !_path.ToUpper().Contains(path.ToUpper()))
+                // Each entry is compared whole, ignoring case, so a folder already listed in any
+                // casing is not added twice; an empty machine Path gets the folder alone.
+                if (string.IsNullOrEmpty(_path) || !_path.Split(';').Any(p => string.Compare(Environment.ExpandEnvironmentVariables(p).TrimEnd('\\'), path.TrimEnd('\\'), true) == 0))
                 {
                     // Adds a separator first so the new folder is not joined onto the last entry,
                     // e.g. "C:\A" becomes "C:\A;C:\App;".
@@ -158,13 +159,14 @@ namespace TALRORO.DriveMapping
 
                     // Sets the variable for the running process as well as the machine, so later
                     // steps here see the new Path.
-                    SetEnvironmentVariable("path", _path);
-                    System.Environment.SetEnvironmentVariable("Path", _path, EnvironmentVariableTarget.Machine);
+                    SetEnvironmentVariable("path", Environment.ExpandEnvironmentVariables(_path));
+                    envKey.SetValue("Path", _path, Microsoft.Win32.RegistryValueKind.ExpandString);
 
                     // Tells top-level windows the environment changed so new processes pick up the
                     // Path; 2 is SMTO_ABORTIFHUNG and 500 ms limits the wait on each window.
                     SendMessageTimeout(HWND_BROADCAST, WM_SETTINGCHANGE, IntPtr.Zero, "Environment", 2, 500, IntPtr.Zero);
                 }
+                envKey.Close();
 
                 WindowsWebDAV.CheckWebClientServiceInternal();
             }

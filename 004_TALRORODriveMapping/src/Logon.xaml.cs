@@ -476,8 +476,8 @@ namespace TALRORO.DriveMapping
         {
             if (e.Key == Key.Return)
             {
-                // Enter in the sign-up fields only switches grids again; it does not submit.
-                this.btnSignUp_Click(null, null);
+                // Enter in the sign-up fields submits the form, as the Submit button does.
+                this.btnSubmit_Click(null, null);
             }
         }
 

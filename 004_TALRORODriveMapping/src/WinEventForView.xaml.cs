@@ -367,7 +367,7 @@ namespace TALRORO.DriveMapping
 
                 ShowLoading(WindowBase.GetResString("btnSaveChange") + "...", true, null);
                 // The reseller build points the host at a fixed address for the change. It is set
-                // back to the reseller's own host once the change call returns.
+                // back to the reseller's own host once the check fails or the change call returns.
                 if (Config.IsResellerVersion)
                 {
                     WellaNoSystem.Instance.Host = "www.filestream-host.example";
@@ -441,6 +441,10 @@ namespace TALRORO.DriveMapping
                     else
                     {
                         Control.CustomMsgBox.Show(WindowBase.GetResString("ChangePWDCurPWDWrong"), this);
+                        if (Config.IsResellerVersion)
+                        {
+                            WellaNoSystem.Instance.Host = Singleton<WebDAVSystem>.Instance.resellerInfo.WebSiteHost;
+                        }
                     }
                     btnSaveChange.IsEnabled = true;
                 });
@@ -542,12 +546,12 @@ namespace TALRORO.DriveMapping
                     {
                         try
                         {
+                            Code.WebDAV.ProxyServer.ExecRemoteMethod("CLEARDB", "");
                         }
                         catch (Exception ex)
                         {
                             return ex.Message;
                         }
-                        Code.WebDAV.ProxyServer.ExecRemoteMethod("CLEARDB", "");
                         // An empty string means success; any other string is shown as the error.
                         return "";
                     },
@@ -708,7 +712,15 @@ namespace TALRORO.DriveMapping
             process.StartInfo.FileName = "cmd.exe";
             process.StartInfo.Arguments = "/c RD /S /Q " + path;
             process.StartInfo.Verb = "runas";
-            process.Start();
+            try
+            {
+                process.Start();
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // The elevation prompt was declined.
+                return "You do not have permission to delete the file";
+            }
             process.WaitForExit();
             int val = process.ExitCode;
             if (val != 0)
@@ -966,10 +978,8 @@ namespace TALRORO.DriveMapping
                         }
                     }
                 }
-                // The buffer is one byte shorter than what remains, so the last byte of the file
-                // is never read. For an empty file the size works out to -1, which throws. The
-                // catch then returns null, and the caller shows its "No ..." text.
-                byte[] result = new byte[text_length - index_load - 1];
+                // The buffer holds everything from index_load to the end of the file.
+                byte[] result = new byte[text_length - index_load];
                 st.Read(result, 0, result.Length);
                 return result;
             }
@@ -1150,14 +1160,14 @@ namespace TALRORO.DriveMapping
                                         btnUpdate.Tag = 101;
                                         btnUpdate.Content = "Download";
                                     }
-                                    else if (ver.Minor < int.Parse(minor))
+                                    else if (ver.Major == int.Parse(major) && ver.Minor < int.Parse(minor))
                                     {
                                         download = webUri.AbsoluteUri;
                                         tbUpdateTips.Text = string.Format(GetResString("VersionMsg"), result.ObjValue.Version);
                                         btnUpdate.Tag = 101;
                                         btnUpdate.Content = "Download";
                                     }
-                                    else if (ver.Build < int.Parse(build))
+                                    else if (ver.Major == int.Parse(major) && ver.Minor == int.Parse(minor) && ver.Build < int.Parse(build))
                                     {
                                         download = webUri.AbsoluteUri;
                                         tbUpdateTips.Text = string.Format(GetResString("VersionMsg"), result.ObjValue.Version);

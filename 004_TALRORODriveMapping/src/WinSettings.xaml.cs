@@ -85,7 +85,9 @@ namespace TALRORO.DriveMapping
                 loadLog();
             }
             catch (System.Exception ex)
-            { }
+            {
+                TALRORO.Common.Util.LogUtil.LogError(ex);
+            }
         }
 
         /// <summary>
@@ -299,7 +301,6 @@ namespace TALRORO.DriveMapping
                     if (cbxEnableAutoRun.IsChecked.Value)
                     {
                         software.SetValue("DriveMappingTool", "\"" + filePath + "\" autorun");
-                        key.Close();
                     }
                     else
                     {
@@ -330,6 +331,8 @@ namespace TALRORO.DriveMapping
             { }
             finally
             {
+                software.Close();
+                key.Close();
                 // SaveData sits in finally so settings persist even if the Run key or cache steps
                 // throw. Int64.Parse depends on txtSynchronizeTime_TextChanged having kept the box
                 // to digits between 1 and 10000.
@@ -462,6 +465,10 @@ namespace TALRORO.DriveMapping
                 else
                 {
                     CustomMsgBox.Show(GetResString("ChangePWDCurPWDWrong"), this);
+                    if (Config.IsResellerVersion)
+                    {
+                        WellaNoSystem.Instance.Host = Singleton<WebDAVSystem>.Instance.resellerInfo.WebSiteHost;
+                    }
                 }
                 // Runs once the compare step finishes, so the button is enabled again before any
                 // second (change) step completes.
@@ -720,7 +727,15 @@ namespace TALRORO.DriveMapping
             process.StartInfo.FileName = "cmd.exe";
             process.StartInfo.Arguments = "/c RD /S /Q " + path;
             process.StartInfo.Verb = "runas";
-            process.Start();
+            try
+            {
+                process.Start();
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // The elevation prompt was declined.
+                return "You do not have permission to delete the file";
+            }
             process.WaitForExit();
             int result = process.ExitCode;
             if (result != 0)
@@ -955,10 +970,8 @@ namespace TALRORO.DriveMapping
                         }
                     }
                 }
-                // The buffer is one byte shorter than what remains, so the final byte of the file
-                // is not read. An empty file makes this size negative, ends in the catch and
-                // yields null, which callers turn into an empty array.
-                byte[] buffer = new byte[length - offeset - 1];
+                // The buffer holds everything from offeset to the end of the file.
+                byte[] buffer = new byte[length - offeset];
                 sr.Read(buffer, 0, buffer.Length);
                 return buffer;
             }
@@ -1103,7 +1116,7 @@ namespace TALRORO.DriveMapping
                                     btnUpdate.Tag = (int)TALRORO.Common.Util.AutoUpdateStatus.UPDATE;
                                     btnUpdate.Content = "Download";
                                 }
-                                else if (ver.Minor < int.Parse(version[1]))
+                                else if (ver.Major == int.Parse(version[0]) && ver.Minor < int.Parse(version[1]))
                                 {
                                     download = uri.AbsoluteUri;
                                     tbUpdateTips.Text = string.Format(GetResString("VersionMsg"), result.ObjValue.Version);
@@ -1111,7 +1124,7 @@ namespace TALRORO.DriveMapping
                                     btnUpdate.Content = "Download";
 
                                 }
-                                else if (ver.Build < int.Parse(version[2]))
+                                else if (ver.Major == int.Parse(version[0]) && ver.Minor == int.Parse(version[1]) && ver.Build < int.Parse(version[2]))
                                 {
                                     download = uri.AbsoluteUri;
                                     tbUpdateTips.Text = string.Format(GetResString("VersionMsg"), result.ObjValue.Version);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using TALRORO.APILibrary.API;
 using TALRORO.WindowsPhoneDataEntities.MOD;
@@ -34,29 +33,57 @@ namespace TALRORO.Tests
         public void AnUploadStoppedHalfWayResumesAndReadsBackByteForByte()
         {
             cloud.NewUser();
-            StringBuilder sb = new StringBuilder();
-            Random random = new Random(7);
-            while (sb.Length < 6 * 1024 * 1024)
-                sb.Append(random.Next().ToString("x8")).Append(' ');
-            byte[] content = Encoding.ASCII.GetBytes(sb.ToString());
+            // Random bytes grow when compressed, so a resume point taken from the sent length
+            // would leave a gap.
+            byte[] content = new byte[6 * 1024 * 1024 + 1000];
+            new Random(7).NextBytes(content);
             MemoryStream source = new MemoryStream(content);
             UploadFileInfo file = new UploadFileInfo { FileName = "big.txt", FilePath = "big.txt", MagicCode = "m1", Filesize = content.Length, FileStreamReader = source, ModifyTime = DateTime.Now, CreateTime = DateTime.Now };
 
             ManualResetEvent halfWay = new ManualResetEvent(false);
             AutoResetEvent finished = new AutoResetEvent(false);
-            APIUploadPartOfFile upload = new APIUploadPartOfFile("/docs", new List<UploadFileInfo> { file }, p => { if (source.Position > content.Length / 2) halfWay.Set(); }, true, CancellationToken.None);
-            upload.ActionCallback = r => finished.Set();
+            FuncResult<long> outcome = null;
+            long doneSize = 0;
+            APIUploadPartOfFile upload = new APIUploadPartOfFile("/docs", new List<UploadFileInfo> { file }, p => { doneSize = p.DoneSize; if (source.Position > content.Length / 2) halfWay.Set(); }, true, CancellationToken.None);
+            upload.ActionCallback = r => { outcome = r; finished.Set(); };
             upload.SendRequestToServer();
             Assert.True(halfWay.WaitOne(60000));
             Assert.True(upload.Stop());
             Assert.True(finished.WaitOne(60000));
+            Assert.False(outcome.Result);
             Assert.False(File.Exists(cloud.UserFile(CurrentUser(), "/docs/big.txt")));
 
             Assert.True(upload.Start());
             Assert.True(finished.WaitOne(120000));
+            Assert.True(outcome.Result, outcome.Description);
+            Assert.True(doneSize > content.Length / 2, "progress counts the whole file, not one block");
             int half = content.Length / 2;
             byte[] back = Download("/docs/big.txt", 0, half).Concat(Download("/docs/big.txt", half, content.Length - half)).ToArray();
             Assert.Equal(content, back);
+        }
+
+        private class FailingStream : MemoryStream
+        {
+            public FailingStream(byte[] content) : base(content) { }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Position >= 100000)
+                    throw new IOException("The disk could not be read.");
+                return base.Read(buffer, offset, count);
+            }
+        }
+
+        [Fact]
+        public void AReadErrorPartWayFailsTheUpload()
+        {
+            cloud.NewUser();
+            FailingStream source = new FailingStream(new byte[300000]);
+            UploadFileInfo file = new UploadFileInfo { FileName = "broken.bin", FilePath = "broken.bin", MagicCode = "m2", Filesize = 300000, FileStreamReader = source, ModifyTime = DateTime.Now, CreateTime = DateTime.Now };
+            FuncResult<long> result = CloudFixture.Call(new APIUploadPartOfFile("/docs", new List<UploadFileInfo> { file }, null, true, CancellationToken.None));
+            Assert.False(result.Result);
+            Assert.Equal("The disk could not be read.", result.Description);
+            Assert.False(File.Exists(cloud.UserFile(CurrentUser(), "/docs/broken.bin")));
         }
 
         private static string CurrentUser()

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using TALRORO.Common;
 using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code;
@@ -54,6 +57,49 @@ namespace TALRORO.Tests
             Assert.True(Config.IsTestHost);
             Assert.Equal("Z", APIUtil.Instance.GetSettings().DefaultPathsToMap[0].Drive_Letter.ToString());
             Assert.True(APIUtil.Instance.CheckPath("/"));
+        }
+
+        [Fact]
+        public void DriveSettingsGiveEachPathItsOwnLetterAndKeepEveryHistoryUser()
+        {
+            WebDAVSettings settings = new WebDAVSettings();
+            settings.Parse(@"DefaultPathsToMap = \\srv\a|\\srv\b:|\\srv\c:X|\\srv\d:X");
+            Assert.Equal("ZYXW", new string(settings.DefaultPathsToMap.Select(s => s.Drive_Letter).ToArray()));
+
+            string file = WebDAVSettingsConfigHelper.InitPath().Item1;
+            File.WriteAllText(file, "MyHistory = a\nUserPathsToMap = \\\\srv\\x:V\n\nMyHistory = b\nUserPathsToMap = \\\\srv\\y:U\n");
+            typeof(WebDAVSettingsConfigHelper).GetMethod("ReadConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(WebDAVSettingsConfigHelper.Instance, null);
+            File.Delete(file);
+            Assert.Equal("a,b,", WebDAVSettingsConfigHelper.Instance.GetValue(WebDAVSettingsConfigHelper.HISTORY));
+        }
+
+        [Fact]
+        public void ASavedWebDAVDriveReadsBackAsWebDAV()
+        {
+            WebDAVSystem.Instance.CurrentCustomer = new Customer { CustomerID = 900001 };
+            Assert.True(XMLHelper.WriteXML(new List<DirInfo> { new DirInfo { driveLetter = "W", driveName = "Work", cloudPath = "/work", driveURL = cloud.BaseUrl + "/webdav/work", driveType = DirInfo.DirType.WebDAVDrive } }));
+            Assert.Equal(DirInfo.DirType.WebDAVDrive, XMLHelper.ReadXML().Single().driveType);
+            File.Delete(XMLHelper.XMLDataPath());
+        }
+
+        [Fact]
+        public void ListsLoseOnlyTheirOuterSeparatorsAndKeepTheirCase()
+        {
+            Assert.Equal(new long[] { 1, 2 }, StringUtil.StrToLongArray(",1,2,", ','));
+            Assert.Equal(new double[] { 1.5, 2 }, StringUtil.StrToDoubleArray(",1.5,2,", ','));
+            string[] unique = StringUtil.RemoveDuplicateStr(new[] { "Alice", "alice", "Alice" });
+            Array.Sort(unique, StringComparer.Ordinal);
+            Assert.Equal(new[] { "Alice", "alice" }, unique);
+        }
+
+        [Fact]
+        public void PropertiesAreReadAndSetByName()
+        {
+            UrlSettings settings = new UrlSettings { PortNum = "8080" };
+            Assert.Equal("8080", settings.GetProperty("PortNum"));
+            settings.SetProperty("FTPHosting", "ftp.example");
+            Assert.Equal("ftp.example", settings.FTPHosting);
+            Assert.ThrowsAny<Exception>(() => settings.SetProperty("PortNum", 5));
         }
 
         [Fact]

@@ -120,10 +120,27 @@ namespace TALRORO.Tests
             MethodInfo merge = typeof(CloudFileMonitor).GetMethod("MergeDiffFile", BindingFlags.NonPublic | BindingFlags.Instance);
             Assert.False((bool)merge.Invoke(monitor, new object[] { item.GetDiffFilePath(5) }));
             Assert.Equal("0123456789", File.ReadAllText(item.CacheFilePath));
+            Assert.False((bool)merge.Invoke(monitor, new object[] { item.GetDiffFilePath(10) }));
 
             File.WriteAllText(item.GetDiffFilePath(10), "abc");
             Assert.True((bool)merge.Invoke(monitor, new object[] { item.GetDiffFilePath(10) }));
             Assert.Equal("0123456789abc", File.ReadAllText(item.LocalFilePath));
+        }
+
+        [Fact]
+        public void AFailedTailDownloadLeavesNoDiffFile()
+        {
+            cloud.NewUser();
+            MonitorTask task = new MonitorTask { TaskID = Guid.NewGuid().ToString("N"), LocalRootFolder = Path.Combine(cloud.Dir, "tail"), CloudRootFolder = "/t" };
+            FileItem item = new LocalFileItem { CloudFilePath = "/t/gone.txt", MTask = task };
+            FileCaceUtil.CreateFolderByFile(item.CacheFilePath);
+            File.WriteAllText(item.CacheFilePath, "0123456789");
+
+            CloudFileMonitor monitor = new CloudFileMonitor(item);
+            monitor.SetCloudObj(new ObjItemBase { ObjPath = "/t/gone.txt", ObjSize = 13, ModifyTime = DateTime.Now });
+            monitor.FileChanged();
+            Assert.False(File.Exists(item.GetDiffFilePath(10)));
+            Assert.Equal("0123456789", File.ReadAllText(item.CacheFilePath));
         }
     }
 }

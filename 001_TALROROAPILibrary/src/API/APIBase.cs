@@ -41,6 +41,7 @@ namespace TALRORO.APILibrary.API
         private string twoHyphens = "--";
         private string lineEnd = "\r\n";
         private string requestUrl = string.Empty;
+        private bool resending;
         public APIBase()
         {
             this.mapResults = new Dictionary<string, string>();
@@ -131,12 +132,13 @@ namespace TALRORO.APILibrary.API
         /// <summary>
         /// Status "1" on any call except logon means the session is gone. In that case it logs on
         /// again with the stored credentials and resends the same request. Excluding the logon URL
-        /// stops a failed logon from looping.
+        /// stops a failed logon from looping, and a resent request that again gets "1" is handed
+        /// on as is, so it is sent once more at most.
         /// </summary>
         private void EndRequest(FuncResult<bool> fRet)
         {
             if (mapResults.ContainsKey("RETURN_STATUS") &&
-                mapResults["RETURN_STATUS"]=="1" && !requestUrl.Contains(APIURLsPool.API_Logon))
+                mapResults["RETURN_STATUS"]=="1" && !requestUrl.Contains(APIURLsPool.API_Logon) && !resending)
             {
                 string username = null;
                 string password = null;
@@ -163,7 +165,9 @@ namespace TALRORO.APILibrary.API
                             // Old reply keys are cleared before resending. Otherwise putKeyValue
                             // would turn the new values into _1 suffixed duplicates.
                             mapResults.Clear();
+                            resending = true;
                             SendRequestToServer();
+                            resending = false;
                         }
                         else
                         {
@@ -211,6 +215,7 @@ namespace TALRORO.APILibrary.API
                     // The form fields carry indexes 0..numFiles-1, in the same order as the file
                     // parts sent later.
                     addParams("numFiles", this.files.Count.ToString());
+                    totalSize = 0;
                     int k = 0;
                     foreach (UploadFileInfo file in this.files)
                     {
@@ -311,6 +316,7 @@ namespace TALRORO.APILibrary.API
                         catch (Exception exx)
                         {
                             LogUtil.LogError(exx);
+                            throw;
                         }
                     }
                     requestStream.Write(endB, 0, endB.Length);
@@ -321,6 +327,9 @@ namespace TALRORO.APILibrary.API
             }
             catch (Exception)//other error, may not been http error
             {
+                // Passed on, so BeginSendRequest reports the failed write instead of reading a
+                // reply to an incomplete request.
+                throw;
             }
             finally
             {
@@ -380,6 +389,7 @@ namespace TALRORO.APILibrary.API
             MemoryStream tempKeyStream = new MemoryStream();
             byte[] tvalue = null ;
             bool checkReturnStatus = true;
+            bool isStatusReply = false;
 
             while (true)
             {
@@ -402,9 +412,11 @@ namespace TALRORO.APILibrary.API
                         // are left over from an earlier or empty read.
                         string checkReponse = Encoding.UTF8.GetString(data, 0, 10 * 1024);
                         // Only the first chunk is checked. A chunk with no marker sets
-                        // checkReturnStatus false, so later chunks are written as file data.
-                        if (checkReponse.IndexOf("RETURN_STATUS") > 0)
+                        // checkReturnStatus false, so later chunks are written as file data; once
+                        // a status reply is found, its later chunks are parsed as well.
+                        if (isStatusReply || checkReponse.IndexOf("RETURN_STATUS") > 0)
                         {
+                            isStatusReply = true;
                             ostreamLen += len;
                             for (int i = 0; i < len; i++)
                             {
@@ -602,8 +614,9 @@ namespace TALRORO.APILibrary.API
                     }
                 }
             }
-            // The caller gets the download rewound to the start.
-            if (outputFileStream != null)
+            // The caller gets the download rewound to the start; after a status reply the stream
+            // is already disposed.
+            if (outputFileStream != null && !isStatusReply)
             {
                 outputFileStream.Seek(0, SeekOrigin.Begin );
             }

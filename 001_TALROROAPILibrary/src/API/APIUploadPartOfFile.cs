@@ -31,6 +31,8 @@ namespace TALRORO.APILibrary.API {
         private ProgressInfo newProInfo;
 
         ConcurrentQueue<List<UploadFileInfo>> uploadBlockQueue = new ConcurrentQueue<List<UploadFileInfo>>();
+        // The file bytes each block holds, by offset; a compressed block's stream is shorter.
+        ConcurrentDictionary<Int64, Int64> blockLengths = new ConcurrentDictionary<Int64, Int64>();
 
         /// <summary>
         /// Starts at 4 so Stop can wait for two signals from each side: one when the reader and
@@ -106,7 +108,7 @@ namespace TALRORO.APILibrary.API {
                     newProInfo.DoneThisTime = proInfo.DoneThisTime;
                     dtLastProgressRefreshTime = DateTime.Now;
 
-                    mFuncUpdateProgress(proInfo);
+                    mFuncUpdateProgress(newProInfo);
                 }
             };
 
@@ -126,6 +128,9 @@ namespace TALRORO.APILibrary.API {
                     uploadBlockQueue.TryDequeue(out uploadPartList);
 
                     if (uploadPartList == null) {
+                        // The reader may set finishedReading after the last block was taken.
+                        if (finishedReading)
+                            break;
                         System.Threading.Thread.Sleep(100);
                         continue;
                     }
@@ -136,14 +141,14 @@ namespace TALRORO.APILibrary.API {
                     uploadPart.MagicCode = uploadFile.MagicCode;
 
                     Interlocked.Increment(ref threadCount);
-                    uploadPosQueue.Add(uploadPart.Offset);
+                    lock (uploadPosQueue)
+                        uploadPosQueue.Add(uploadPart.Offset);
                     LogUtil.LogInfo(string.Format("\r{0} --- startUpload --- {1}---uploadPart.Offset {2} --- uploadPosQueue.cout {3}\r", mFiles[0].FileName, DateTime.Now, uploadPart.Offset, uploadPosQueue.Count));
 
                     UploadBlock(uploadPartList, fileUploadProgress, (FuncResult<Int64> fRetUpload) => {
-                        // Read the length before disposing, since it is the size of the sent block
-                        // (compressed when compression is on), which is used to compute
-                        // uploadedPos.
-                        Int64 blockLen = uploadPart.FileStreamReader.Length;
+                        // The file bytes of the block, not the length of the sent (possibly
+                        // compressed) stream, move uploadedPos.
+                        Int64 blockLen = blockLengths[uploadPart.Offset];
                         uploadPart.FileStreamReader.Dispose();
                         bool minBlock = true;
 
@@ -152,11 +157,13 @@ namespace TALRORO.APILibrary.API {
                             // flight, so it never passes a gap. For example, with blocks at 0 and
                             // 32768 in flight, finishing 32768 first does not move it; finishing 0
                             // then sets it to 0 + its block length.
-                            uploadPosQueue.Remove(uploadPart.Offset);
-                            foreach (var each in uploadPosQueue) {
-                                if (uploadPart.Offset > each) {
-                                    minBlock = false;
-                                    break;
+                            lock (uploadPosQueue) {
+                                uploadPosQueue.Remove(uploadPart.Offset);
+                                foreach (var each in uploadPosQueue) {
+                                    if (uploadPart.Offset > each) {
+                                        minBlock = false;
+                                        break;
+                                    }
                                 }
                             }
 
@@ -167,10 +174,6 @@ namespace TALRORO.APILibrary.API {
                             LogUtil.Trace(string.Format("Upload Block; minBlock {0} --- uploadedPos {1} --- uploadPart.Offset {2} --- blockLen {3}",
                                 minBlock, uploadedPos, uploadPart.Offset, blockLen));
                         }
-                        Interlocked.Decrement(ref threadCount);
-
-                        //判断是否 取消上传，不然再一次弹出提示框比较难看
-                        mReqCancellation.ThrowIfCancellationRequested();
 
                         // Any failure other than StartPosInvalid stops the loop. StartPosInvalid
                         // is kept in fRet under the lock so a later result cannot overwrite it.
@@ -190,6 +193,12 @@ namespace TALRORO.APILibrary.API {
                                 fRet = fRetUpload;
                             }
                         }
+                        // Counted down only once the result and the stop flag are recorded, so the
+                        // wait for zero never reads a stale result.
+                        Interlocked.Decrement(ref threadCount);
+
+                        //判断是否 取消上传，不然再一次弹出提示框比较难看
+                        mReqCancellation.ThrowIfCancellationRequested();
 
                         if (stopped)
                             return;
@@ -248,6 +257,14 @@ namespace TALRORO.APILibrary.API {
                 } catch (OperationCanceledException oce) {
                     LogUtil.Trace(oce.Message + " --- " + oce.StackTrace);
                     LogUtil.LogInfo(oce.Message + " --- " + oce.StackTrace);
+                    // A cancelled upload is not complete, whatever the last block returned.
+                    fRet = new FuncResult<long>();
+                    fRet.Description = oce.Message;
+                }
+                // A read error stopped the reader, so the file was not sent whole.
+                if (!string.IsNullOrEmpty(errMsg)) {
+                    fRet = new FuncResult<long>();
+                    fRet.Description = errMsg;
                 }
                 // fRet is null only if a callback set it so; a default FuncResult is marked
                 // successful before it is reported.
@@ -351,6 +368,7 @@ namespace TALRORO.APILibrary.API {
                         uploadPart.FileContentCompressed = compress;
                         uploadPart.FileStreamReader = ms;
                         uploadPart.Offset = pos;
+                        blockLengths[pos] = blockDataReadLength;
                         fList.Add(uploadPart);
 
                         uploadBlockQueue.Enqueue(fList);
@@ -532,8 +550,8 @@ namespace TALRORO.APILibrary.API {
                 }
             }
 
-            // Cleared so Start is allowed again after a stop.
-            threadCount = 0;
+            // Waits for block requests still in flight, so Start is allowed again after a stop.
+            SpinWait.SpinUntil(() => threadCount == 0);
 
             return true;
         }

@@ -23,8 +23,8 @@ namespace TALRORO.APILibrary.API
         public override void SendRequestToServer()
         {
             string strUrl = GetBaseUrl(APIURLsPool.API_VerifyDevice, true);
-            // The values are added to the URL without escaping.
-            string postParams = "SesID=" + this.SessionID + "&DeviceID=" + this.DeviceID;
+            // The values are escaped so '+', '/' and '=' in them reach the server as they are.
+            string postParams = "SesID=" + UriUtil.EscapeDataString(this.SessionID) + "&DeviceID=" + UriUtil.EscapeDataString(this.DeviceID);
             BeginSendRequest(strUrl + "&" + postParams);
         }
 

@@ -155,6 +155,7 @@ namespace TALRORO.FileStreamCore.Monitor
             long startPos = 0;
             IO.Stream stream = null;
             String tmpFilePath = "";
+            Boolean dfSuccessful = false;
 
             try
             {
@@ -176,7 +177,6 @@ namespace TALRORO.FileStreamCore.Monitor
                 // OpenOrCreate may reopen a leftover file, so it is truncated before writing.
                 stream.SetLength(0);
 
-                Boolean dfSuccessful = false;
                 AutoResetEvent are = new AutoResetEvent(false);
 
                 String strRange = "startByte=" + startPos.ToString() + "&size=" + (newSize - startPos).ToString();
@@ -220,6 +220,9 @@ namespace TALRORO.FileStreamCore.Monitor
                     stream.Dispose();
                     stream = null;
                 }
+                // A failed download leaves no partial diff file behind.
+                if (!dfSuccessful)
+                    CleanDiffFiles(tmpFilePath);
             }
 
             return tmpFilePath;
@@ -292,6 +295,7 @@ namespace TALRORO.FileStreamCore.Monitor
             catch (System.Exception ex)
             {
                 LogUtil.LogError(ex);
+                return false;
             }
             finally
             {

@@ -163,10 +163,10 @@ namespace TALRORO.FileStreamCore.Monitor
         /// </summary>
         public override void Start()
         {
+            // Set before the task starts, so a Stop right after Start is not undone by it.
+            running = true;
             Task.Factory.StartNew(() =>
             {
-                running = true;
-
                 int refreshFolderListInterval = 0;
                 
                 while (!WellaNoSystem.Instance.IsShuttingDown&& running)

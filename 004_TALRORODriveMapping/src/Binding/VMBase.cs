@@ -61,15 +61,16 @@ namespace TALRORO.DriveMapping.Binding
                     return;
 
                 // IsLoaded stays false while DoLoadData runs. It becomes true only if DoLoadData
-                // returns normally. A throw is swallowed, so Loaded is not raised.
+                // returns normally. A throw is logged, and Loaded is not raised.
                 _isLoaded = false;
                 DoLoadData();
                 _isLoaded = true;
 
                 DoAfterLoadData();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                TALRORO.Common.Util.LogUtil.LogError(ex);
             }
         }
 

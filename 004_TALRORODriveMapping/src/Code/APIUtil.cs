@@ -149,7 +149,7 @@ namespace TALRORO.DriveMapping.Code
                 return result;
             }
             string autoLogOn = "";
-            if (isAutoLogOn) autoLogOn = "&relogon = true";
+            if (isAutoLogOn) autoLogOn = "&relogon=true";
 
             string api_url = api_host + "/api/secure/apilogon.aspx?username={0}&password={1}&DeviceID={2}" + autoLogOn;
 
@@ -191,16 +191,16 @@ namespace TALRORO.DriveMapping.Code
 
                 if (statusValue == "0")
                 {
+                    // The profile reply is read apart, so its failure does not undo the logon.
                     api_url = string.Format(api_CustomerInfo, _sesID);
-                    retContent = SimpleRequest(api_url);
-                    statusValue = GetAPIValue(retContent, "STATUS");
+                    string infoContent = SimpleRequest(api_url);
 
-                    if (statusValue == "0")
+                    if (GetAPIValue(infoContent, "STATUS") == "0")
                     {
-                        customer.EmailAddr = GetAPIValue(retContent, "EMAIL");
-                        customer.FirstName = GetAPIValue(retContent, "FirstName");
-                        customer.LastName = GetAPIValue(retContent, "LastName");
-                        customer.HomeNumber = GetAPIValue(retContent, "HomePhoneNumber");
+                        customer.EmailAddr = GetAPIValue(infoContent, "EMAIL");
+                        customer.FirstName = GetAPIValue(infoContent, "FirstName");
+                        customer.LastName = GetAPIValue(infoContent, "LastName");
+                        customer.HomeNumber = GetAPIValue(infoContent, "HomePhoneNumber");
                     }
                 }
                 Singleton<WebDAVSystem>.Instance.CurrentCustomer = customer;
@@ -208,7 +208,8 @@ namespace TALRORO.DriveMapping.Code
             else
             {
                 result.Result = false;
-                result.StatusCode = int.Parse(statusValue);
+                // A reply without a status has no code to give.
+                result.StatusCode = StringUtil.StrToInt(statusValue, -1);
                 string statusDesc = GetAPIValue(retContent, "STATUSDESCR");
 
                 if (!string.IsNullOrEmpty(statusDesc))
@@ -559,7 +560,7 @@ namespace TALRORO.DriveMapping.Code
             });
 
             api.SendRequestToServer();
-            mre.WaitOne(10000);
+            mre.WaitOne();
             return resultValue;
         }
 
@@ -576,7 +577,7 @@ namespace TALRORO.DriveMapping.Code
             });
 
             api.SendRequestToServer();
-            mre.WaitOne(10000);
+            mre.WaitOne();
             return resultValue;
         }
 
@@ -600,7 +601,7 @@ namespace TALRORO.DriveMapping.Code
                 });
 
                 api.SendRequestToServer();
-                mre.WaitOne(10000);
+                mre.WaitOne();
 
                 // Log on again and retry when status == 1 and times < maxAccessCount
                 if (result.status == 1 && times < maxAccessCount)
@@ -640,7 +641,7 @@ namespace TALRORO.DriveMapping.Code
                 });
 
                 api.SendRequestToServer();
-                mre.WaitOne(10000);
+                mre.WaitOne();
 
                 // Log on again and retry when status == 1 and times < maxAccessCount
                 if (result.status == 1 && times < maxAccessCount)
@@ -679,7 +680,7 @@ namespace TALRORO.DriveMapping.Code
                 });
 
                 api.SendRequestToServer();
-                mre.WaitOne(10000);
+                mre.WaitOne();
 
                 // Log on again and retry when status == 1 and times < maxAccessCount
                 if (Result.status == 1 && times < maxAccessCount)
@@ -717,7 +718,7 @@ namespace TALRORO.DriveMapping.Code
                 });
 
                 api.SendRequestToServer();
-                mre.WaitOne(10000);
+                mre.WaitOne();
 
                 // Log on again and retry when status == 1 and times < maxAccessCount
                 if (result.status == 1 && times < maxAccessCount)
@@ -755,7 +756,7 @@ namespace TALRORO.DriveMapping.Code
                 });
 
                 api.SendRequestToServer();
-                mre.WaitOne(10000);
+                mre.WaitOne();
 
                 // Log on again and retry when status == 1 and times < maxAccessCount
                 if (Result.status == 1 && times < maxAccessCount)

@@ -107,6 +107,7 @@ namespace TALRORO.DriveMapping.Code
                 && Singleton<WebDAVSystem>.Instance.resellerInfo.CurrentVersion !=
                     TALRORO.Common.Util.Singleton<WebDAVConfigHelper>.Instance.GetValue("ResellerVersion"))
             {
+                bool failed = false;
                 foreach (var kv in Singleton<WebDAVSystem>.Instance.resellerInfo.DictResources)
                 {
                     var remoteFile = kv.Value;
@@ -121,9 +122,8 @@ namespace TALRORO.DriveMapping.Code
                         {
                             FileSystemUtil.CreateDirectoryRecursively(localDir);
                         }
-                        WebClient client = new WebClient();
-                        client.DownloadFile(remoteFile, localFile);
-                        client.Dispose();
+                        using (WebClient client = new WebClient())
+                            client.DownloadFile(remoteFile, localFile);
 
                         FileInfo localFi = new FileInfo(localFile);
                         if (localFi.Exists && localFi.Length <= 0)
@@ -143,11 +143,14 @@ namespace TALRORO.DriveMapping.Code
                     {
                         LogUtil.LogError(ex);
                         LogUtil.LogError("Remote File=" + remoteFile + "; local file=" + localFile);
+                        failed = true;
                     }
                 }
 
-                TALRORO.Common.Util.Singleton<WebDAVConfigHelper>.Instance.SetValue("ResellerVersion",
-                    Singleton<WebDAVSystem>.Instance.resellerInfo.CurrentVersion);
+                // A failed download leaves the version unrecorded, so the next start tries again.
+                if (!failed)
+                    TALRORO.Common.Util.Singleton<WebDAVConfigHelper>.Instance.SetValue("ResellerVersion",
+                        Singleton<WebDAVSystem>.Instance.resellerInfo.CurrentVersion);
                 LogUtil.LogInfo("Reseller resource version "
                     + Singleton<WebDAVSystem>.Instance.resellerInfo.CurrentVersion);
             }

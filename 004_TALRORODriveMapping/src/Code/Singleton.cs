@@ -52,11 +52,14 @@ namespace TALRORO.DriveMapping.Code
                             System.Type t = typeof(T);
                             // Activator.CreateInstance(Type) needs a public parameterless
                             // constructor on T.
-                            Singleton<T>.instance = (T)System.Activator.CreateInstance(t);
+                            T created = (T)System.Activator.CreateInstance(t);
                             // Looked up by name among non-public instance methods. T must declare
                             // Initilize, or mi is null and Invoke throws.
                             System.Reflection.MethodInfo mi = t.GetMethod("Initilize", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                            mi.Invoke(Singleton<T>.instance, null);
+                            mi.Invoke(created, null);
+                            // Published only once initialized, so the unlocked check above never
+                            // hands out a half-made instance, and a failed Initilize caches nothing.
+                            Singleton<T>.instance = created;
                         }
                     }
                 }

@@ -105,10 +105,19 @@ namespace TALRORO.DriveMapping.Code
             catch (Exception ex)
             {
                 Console.WriteLine("SingletonController Exception: " + ex.Message);
+                ChannelServices.UnregisterChannel(chan);
                 throw;
             }
 
-            singController.Receive(msg);
+            // The client channel is released after the call, so a later Send can register again.
+            try
+            {
+                singController.Receive(msg);
+            }
+            finally
+            {
+                ChannelServices.UnregisterChannel(chan);
+            }
         }
 
         public void Receive(string[] msg)

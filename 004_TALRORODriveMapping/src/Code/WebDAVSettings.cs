@@ -175,7 +175,7 @@ namespace TALRORO.DriveMapping.Code
                     continue;
 
                 Char driveLetter = ' ';
-                if (pathDetail.Length >= 2)
+                if (pathDetail.Length >= 2 && pathDetail[1].Length > 0)
                     driveLetter = pathDetail[1][0];
                 string driveName = "";
                 if (pathDetail.Length >= 3)
@@ -208,6 +208,9 @@ namespace TALRORO.DriveMapping.Code
                     else
                         driveLetter = dHashset.First();
                 }
+                // A letter given to one path is not offered to the next.
+                dHashset.Remove(driveLetter);
+                tempdHashset.Remove(driveLetter);
 
                 DefaultPathsToMap.Add(new WebDAVSettings()
                 {

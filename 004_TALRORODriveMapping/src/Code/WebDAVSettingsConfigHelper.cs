@@ -75,7 +75,11 @@ namespace TALRORO.DriveMapping.Code
         /// </summary>
         public string GetValue(string key)
         {
-            return WebDAVSettingsData[key];
+            // Under the same lock as the watcher's reload, which rewrites the dictionary.
+            lock (m_Locker)
+            {
+                return WebDAVSettingsData[key];
+            }
         }
 
         /// <summary>
@@ -84,8 +88,11 @@ namespace TALRORO.DriveMapping.Code
         /// </summary>
         public void SetValue(string key, string value)
         {
-            WebDAVSettingsData[key] = value;
-            SaveConfig();
+            lock (m_Locker)
+            {
+                WebDAVSettingsData[key] = value;
+                SaveConfig();
+            }
         }
 
         /// <summary>
@@ -178,14 +185,13 @@ namespace TALRORO.DriveMapping.Code
                                 switch (wd.UserType)
                                 {
                                     case DriveMappingSettingUser.History:
-                                        // With one user, the name is taken without a separator.
-                                        // With several, each name gets a trailing comma, so "a"
-                                        // and "b" become "a,b,".
+                                        // Each name gets a trailing comma, so "a" and "b" become
+                                        // "a,b,", whether they come from one entry or from two.
                                         for (int i = 0; i < wd.User.Count(); i++)
                                         {
                                             if (wd.User.Count() == 1)
                                             {
-                                                s_Username += wd.User[i];
+                                                s_Username += wd.User[i] + ",";
                                             }
                                             else
                                             {

@@ -71,9 +71,9 @@ namespace TALRORO.DriveMapping.Code
                 info.driveName = driveName == null ?  "" : driveName;
                 info.cloudPath = cloudPath == null ?  "" : cloudPath;
                 info.driveURL = driveURL == null ?  "" : driveURL;
-                // Only the exact text "WebDAV" maps to WebDAVDrive. Anything else, including a
-                // missing element, is read as FTPDrive.
-                info.driveType=(DirInfo.DirType) (driveType == "WebDAV" ? DirInfo.DirType.WebDAVDrive:DirInfo.DirType.FTPDrive);
+                // "WebDAV", or the name WriteXML writes for a WebDAVDrive, maps to WebDAVDrive.
+                // Anything else, including a missing element, is read as FTPDrive.
+                info.driveType=(DirInfo.DirType) (driveType == "WebDAV" || driveType == DirInfo.DirType.WebDAVDrive.ToString() ? DirInfo.DirType.WebDAVDrive:DirInfo.DirType.FTPDrive);
                 // The customer ID comes from the current session, not from the file.
                 info.customerID= Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID.ToString();
 
@@ -90,10 +90,11 @@ namespace TALRORO.DriveMapping.Code
         /// <returns></returns>
         public static bool WriteXML(List<DirInfo> driveList)
         {
+            XmlTextWriter textWriter = null;
             try
             {
                 string xmlpath = XMLDataPath(); ;
-                XmlTextWriter textWriter = new XmlTextWriter(xmlpath, Encoding.UTF8);
+                textWriter = new XmlTextWriter(xmlpath, Encoding.UTF8);
                 textWriter.WriteStartDocument();
 
                 //<Drives> 根节点
@@ -111,8 +112,7 @@ namespace TALRORO.DriveMapping.Code
                     textWriter.WriteElementString("DriveName", di.driveName);
                     textWriter.WriteElementString("CloudPath", di.cloudPath);
                     textWriter.WriteElementString("DriveURL", di.driveURL);
-                    // The enum name is written here, and ReadXML only treats the text "WebDAV" as
-                    // a WebDAV drive.
+                    // The enum name is written here, and ReadXML reads it back.
                     textWriter.WriteElementString("DriveType", di.driveType.ToString());
 
                     textWriter.WriteEndElement();
@@ -128,6 +128,9 @@ namespace TALRORO.DriveMapping.Code
             catch ( Exception exception )
             {
                 LogUtil.LogError( exception.Message + " --- " + exception.StackTrace );
+                // The file is released even when writing failed part way.
+                if ( textWriter != null )
+                    textWriter.Close();
                 return false;
             }
             return true;

@@ -166,13 +166,14 @@ namespace TALRORO.DriveMapping.Control
                             // previously selected sibling clears its styling.
                             o.IsSelected = false;
                         }
-                        border.Background = new SolidColorBrush(new System.Windows.Media.Color() { A = 255, R = 224, G = 235, B = 255 });
-                        BorderThickness = new Thickness(1, 1, 1, 1);
-                        BorderBrush = new SolidColorBrush(new Color() { A = 255, R = 163, G = 177, B = 204 });
-                        if (SelectedEvent != null)
-                        {
-                            SelectedEvent(this, new EventArgs());
-                        }
+                    }
+                    // Styled and announced once, after every sibling is cleared.
+                    border.Background = new SolidColorBrush(new System.Windows.Media.Color() { A = 255, R = 224, G = 235, B = 255 });
+                    BorderThickness = new Thickness(1, 1, 1, 1);
+                    BorderBrush = new SolidColorBrush(new Color() { A = 255, R = 163, G = 177, B = 204 });
+                    if (SelectedEvent != null)
+                    {
+                        SelectedEvent(this, new EventArgs());
                     }
                 }
                 else

@@ -188,9 +188,9 @@ namespace TALRORO.DriveMapping.ViewModel
                         // Blocks the caller until the child process exits.
                         _p.WaitForExit();
 
-                        // The exit code is not read. Success is recorded whenever the child has
-                        // exited.
-                        WebDAVConfigHelper.Singleleton.SetValue("IsInstallShellExtensionSuccess", true.ToString());
+                        // Success is recorded only when the child exits with code 0.
+                        WebDAVConfigHelper.Singleleton.SetValue("IsInstallShellExtensionSuccess", (_p.ExitCode == 0).ToString());
+                        _p.Dispose();
                     }
                     else
                     {

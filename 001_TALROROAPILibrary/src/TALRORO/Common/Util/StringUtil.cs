@@ -542,10 +542,10 @@ namespace TALRORO.Common.Util
 
         public static string[] StrToStrArray(string str, string separator)
         {
-            str = str.Trim();
+            str = str?.Trim();
             if (str != null && str.Length > 0 && str.StartsWith(separator))
                 str = str.Substring(separator.Length);
-            str = str.Trim();
+            str = str?.Trim();
             if (str != null && str.Length > 0 && str.EndsWith(separator))
                 str = str.Substring(0, str.Length - separator.Length);
 
@@ -582,7 +582,7 @@ namespace TALRORO.Common.Util
         {
             if (str != null && str.Length > 0 && str[0] == separator)
                 str = str.Substring(1);
-            else if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
+            if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
                 str = str.Substring(0, str.Length - 1);
 
             ArrayList resultAL = new ArrayList();
@@ -590,7 +590,7 @@ namespace TALRORO.Common.Util
                 return null;
             int curPos = 0;
             int nextPos = -1;
-            while ((nextPos = str.IndexOf(separator, curPos)) > 0)
+            while ((nextPos = str.IndexOf(separator, curPos)) >= 0)
             {
                 resultAL.Add(str.Substring(curPos, nextPos - curPos));
                 curPos = nextPos + 1;
@@ -620,7 +620,7 @@ namespace TALRORO.Common.Util
         {
             if (str != null && str.Length > 0 && str[0] == separator)
                 str = str.Substring(1);
-            else if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
+            if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
                 str = str.Substring(0, str.Length - 1);
 
             ArrayList resultAL = new ArrayList();
@@ -647,7 +647,7 @@ namespace TALRORO.Common.Util
         {
             if (str != null && str.Length > 0 && str[0] == separator)
                 str = str.Substring(1);
-            else if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
+            if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
                 str = str.Substring(0, str.Length - 1);
 
             ArrayList resultAL = new ArrayList();
@@ -738,7 +738,8 @@ namespace TALRORO.Common.Util
             if (strArr == null || strArr.Length < 1)
                 return strArr;
             int i;
-            StringDictionary map = new StringDictionary();
+            // Hashtable keeps each key's case, unlike StringDictionary, which lowercases it.
+            Hashtable map = new Hashtable();
             for (i = 0; i < strArr.Length; i++)
             {
                 map[strArr[i]] = "";

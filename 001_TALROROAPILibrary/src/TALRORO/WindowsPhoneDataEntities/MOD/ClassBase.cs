@@ -52,9 +52,12 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         {
             try
             {
-                // Despite its name, this reads a public field, not a property. A missing name
-                // makes fi null; the exception is caught and null is returned. So null can mean
-                // either "no such field" or "field holds null".
+                // A public property of that name is read first, else a public field. A missing
+                // name makes fi null; the exception is caught and null is returned. So null can
+                // mean either "no such member" or "it holds null".
+                PropertyInfo pi = this.GetType().GetProperty(propertyname);
+                if (pi != null)
+                    return pi.GetValue(this, null);
                 FieldInfo fi = this.GetType().GetField(propertyname);
                 return fi.GetValue(this);
             }
@@ -72,13 +75,20 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         {
             try
             {
-                // A missing field or a value of the wrong type throws, and the throw is swallowed
-                // without notice.
+                // A public property of that name is set first, else a public field. A missing
+                // member or a value of the wrong type throws to the caller.
+                PropertyInfo pi = this.GetType().GetProperty(propertyname);
+                if (pi != null)
+                {
+                    pi.SetValue(this, value, null);
+                    return;
+                }
                 FieldInfo fi = this.GetType().GetField(propertyname);
                 fi.SetValue(this, value);
             }
             catch
             {
+                throw;
             }
         }
 

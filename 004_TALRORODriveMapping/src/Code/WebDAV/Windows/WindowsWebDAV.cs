@@ -142,12 +142,13 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
 					}
 
 					// Delete virtual drive label entries from points2 registry
-					string[] Kies = GetDriveMountPoints(_webDAVURL);
+					// MapDrive derived these keys from the URL with "%20" turned into spaces.
+					string[] Kies = GetDriveMountPoints(_webDAVURL.Replace("%20", " "));
 
 					foreach (string key in Kies)
 						reg.DeleteSubKeyTree(Registry.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\MountPoints2\\" + key);
 
-					reg.DeleteSubKeyTree(Registry.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\MountPoints2\\" + GetURLTag(_webDAVURL));
+					reg.DeleteSubKeyTree(Registry.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\MountPoints2\\" + GetURLTag(_webDAVURL.Replace("%20", " ")));
 					// Removes the persistent mapping record under HKCU\Network, which ScanDrive
 					// and GetDriveLetterByURL read.
 					reg.DeleteSubKeyTree(Registry.CurrentUser, "Network\\" + driveLetter);
@@ -552,7 +553,8 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
 							}
 							else
 							{
-								int startIndex = path.IndexOf("40960") + 5;
+								// The cloud path starts at the first backslash after "UNC\host[@port]".
+								int startIndex = path.IndexOf('\\', 4);
 								int length = path.Length - startIndex;
 								path = path.Substring(startIndex, length).Replace(@"\", "/");
 								path = Uri.UnescapeDataString(path);
@@ -711,7 +713,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
 							if (oldKeies.Count(va => va == key) == 0)
 							{
 								registry.SetStringValue(Registry.CurrentUser, DRIVELABELROOTKEY + @"\" + key, "_LabelFromReg", name);
-								registry.CreateSubKey(Registry.CurrentUser, DRIVELABELROOTKEY + @"\" + key + @"\DriveHQ");
+								registry.CreateSubKey(Registry.CurrentUser, DRIVELABELROOTKEY + @"\" + key + @"\WellaNo");
 							}
 						}
 					}
@@ -765,7 +767,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
 					LogUtil.LogError(ex.Message + " --- " + ex.StackTrace);
 				}
 				string cmdline1 = string.Format(AddIconForDrive, availableDriveName, iconPath);
-				string cmdline2 = string.Format(@"Reg add ""HKLM\{0}{1}\DriveHQ"" /f", ICONROOTKEY, availableDriveName);
+				string cmdline2 = string.Format(@"Reg add ""HKLM\{0}{1}\WellaNo"" /f", ICONROOTKEY, availableDriveName);
 
 				// Commands are joined with "|" so that both registry edits go through a single
 				// elevated call.
@@ -1086,7 +1088,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
 					if (string.Compare(srcLablLable, "_LabelFromDesktopINI", true) == 0 && string.IsNullOrEmpty(valueStr))
 					{
 						reg.SetStringValue(Registry.CurrentUser, DRIVELABELROOTKEY + @"\" + key, "_LabelFromReg", driveName);
-						reg.CreateSubKey(Registry.CurrentUser, DRIVELABELROOTKEY + @"\" + key + @"\DriveHQ");
+						reg.CreateSubKey(Registry.CurrentUser, DRIVELABELROOTKEY + @"\" + key + @"\WellaNo");
 					}
 				}
 			}
