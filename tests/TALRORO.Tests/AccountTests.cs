@@ -1,7 +1,12 @@
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using TALRORO.APILibrary.API;
 using TALRORO.Common;
+using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using Xunit;
 
@@ -45,6 +50,48 @@ namespace TALRORO.Tests
             FuncResult<AccountBalance> noSession = CloudFixture.Call(new APIGetAccountBalance(false));
             Assert.False(noSession.Result);
             Assert.Equal(1, noSession.status);
+        }
+
+        [Fact]
+        public void ASessionRefusedAgainAfterLoggingOnIsSentOnceMore()
+        {
+            // A service that takes every logon and then refuses every session.
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            HttpListener refusing = new HttpListener();
+            refusing.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            refusing.Start();
+            int logons = 0, calls = 0;
+            Thread serve = new Thread(() =>
+            {
+                while (refusing.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = refusing.GetContext(); } catch (HttpListenerException) { return; }
+                    bool logon = ctx.Request.Url.AbsolutePath == APIURLsPool.API_Logon;
+                    if (logon) logons++; else calls++;
+                    byte[] reply = Encoding.UTF8.GetBytes(logon ? "<p>RETURN_STATUS=0</p><p>RETURN_SESSIONID=s1</p>" : "<p>RETURN_STATUS=1</p>");
+                    ctx.Response.OutputStream.Write(reply, 0, reply.Length);
+                    ctx.Response.Close();
+                }
+            });
+            serve.Start();
+            Singleton<AppConfig>.Instance.SetValue("APIHost", "http://127.0.0.1:" + port);
+            try
+            {
+                WellaNoSystem.Instance.Customer = new Customers { Username = "someone", Password = "pw" };
+                FuncResult<AccountBalance> balance = CloudFixture.Call(new APIGetAccountBalance(false));
+                Assert.Equal(1, balance.status);
+                Assert.Equal(1, logons);
+                Assert.Equal(2, calls);
+            }
+            finally
+            {
+                Singleton<AppConfig>.Instance.SetValue("APIHost", cloud.BaseUrl);
+                refusing.Stop();
+            }
         }
 
         [Fact]

@@ -181,8 +181,8 @@ namespace TALRORO.DriveMapping.Code
                 if (pathDetail.Length >= 3)
                     driveName = pathDetail[2];
 
-                // A blank letter or one outside the candidate set, including lowercase such as
-                // "x", is replaced.
+                // A blank letter, one an earlier path took, or one outside the candidate set,
+                // including lowercase such as "x", is replaced.
                 if (driveLetter == ' ' || !dHashset.Contains(driveLetter))
                 {
                     if (dHashset.Count == 0)
